@@ -1,5 +1,5 @@
 /*
- * Declares two named choices for how a precursor charge is determined.
+ * Declares three named choices for how a precursor charge is determined.
  */
 using System;
 
@@ -15,6 +15,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         /// </summary>
         AMANDA_DETERMINED,
 
-        PD_DETERMINED
+        PD_DETERMINED,
+        NO_DEISOTOPING
     }
 }
