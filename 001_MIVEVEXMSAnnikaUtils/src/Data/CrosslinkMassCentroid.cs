@@ -11,7 +11,7 @@ namespace MIVEVEX.MS_Annika.Utils.Data
     public class CrosslinkMassCentroid : AMassCentroid
     {
         public double OriginalPosition { get; }
-        public int OriginalCharge { get; set; }
+        public short OriginalCharge { get; set; }
         public bool FoundInSpectrum { get; }
 
         public CrosslinkMassCentroid(double unchargedMass)

@@ -88,11 +88,11 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             {
                 if (pep.Modifications[i] != null)
                 {
-                    seq.Append((Convert.ToChar(pep.Sequence[i - 1]).ToString()).ToLower());
+                    seq.Append((System.Convert.ToChar(pep.Sequence[i - 1]).ToString()).ToLower());
                 }
                 else
                 {
-                    seq.Append(Convert.ToChar(pep.Sequence[i - 1]));
+                    seq.Append(System.Convert.ToChar(pep.Sequence[i - 1]));
                 }
             }
 
