@@ -36,7 +36,7 @@ namespace MIVEVEX.MS_Annika.Utils.EntityUtilities
         /// <summary>
         /// Sets the value of each item whose key is the dictionary key alone.
         /// </summary>
-        public void UpdatePropertyWithValuesNoWorkflow<TValue>(string displayName, IDictionary<int, TValue> values,
+        public void UpdatePropertyWithValuesNoWorkflow<TKey, TValue>(string displayName, IDictionary<TKey, TValue> values,
             string format = "0", int maxValue = int.MaxValue, GridVisibility visibility = GridVisibility.Detail)
         {
             _entityDataService.UpdateItems(_entityDataService.GetProperty<T, TValue>(ToPropertyName(displayName)), values);
