@@ -21,6 +21,7 @@ namespace MIVEVEX.MS_Annika.Utils.EntityUtilities
         public EntityDataStorageServiceHelper(IEntityDataService entityDataService, ProcessingNodeInfo nodeInfo, int workflowId)
         {
             _entityDataService = entityDataService;
+            NodeInfo = nodeInfo;
             WorkflowId = workflowId;
         }
 

@@ -11,13 +11,12 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
     public static class ModificationStringCalculator
     {
         /// <summary>
-        /// pos is a modification index: 0 is the N-terminus, pos equal to sequence length is the
+        /// pos is a modification index: 0 is the N-terminus, pos equal to sequence length + 1 is the
         /// C-terminus, and residues are 1-based, e.g. pos 3 of "PEPTIDE" gives "P3".
         /// </summary>
         private static string GetAminoAcidForModString(int pos, string sequence)
         {
-            // Checked before the N-term case, so for an empty sequence pos 0 reads "Cterm".
-            if (pos == sequence.Length)
+            if (pos == sequence.Length + 1)
             {
                 return "Cterm";
             }
