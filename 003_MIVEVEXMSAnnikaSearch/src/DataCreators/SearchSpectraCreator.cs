@@ -109,6 +109,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators
                 // and index i in one list matches index i in the other.
                 SpectrumIdToTempIdMapping[currentSpecId].Add(_tmpSpectrumId);
                 spectrum.SpectrumId = _tmpSpectrumId;
+                spectrum.DoubletGroup = precursorMassPair.Doublets.DoubletGroup;
                 spectrum.Precursor.SetMassCharge(precursorMassPair.AlphaPrecursor, precursorMassPair.AlphaCharge, true);
                 ToSearchAlphaSpectra.Add(new Spectrum(spectrum));
 
