@@ -151,6 +151,8 @@ namespace MIVEVEX.MS_Annika.Search
                 spectraCreator.CreateAlphaBetaForMultipleSpectra(batch);
                 var alphaResults = engine.PerformSearch(spectraCreator.ToSearchAlphaSpectra);
                 var betaResults = engine.PerformSearch(spectraCreator.ToSearchBetaSpectra);
+                var alphaSpectra = spectraCreator.ToSearchAlphaSpectra.ToDictionary(s => s.SpectrumId);
+                var betaSpectra = spectraCreator.ToSearchBetaSpectra.ToDictionary(s => s.SpectrumId);
 
                 foreach (var mapping in spectraCreator.SpectrumIdToTempIdMapping)
                 {
@@ -159,8 +161,8 @@ namespace MIVEVEX.MS_Annika.Search
                     csmCreator.ConnectMsnInfoItemsToDoublets();
                     foreach (var tempId in mapping.Value.Where(id => alphaResults.ContainsKey(id) && betaResults.ContainsKey(id)))
                     {
-                        csmCreator.AlphaSpectrum = spectraCreator.ToSearchAlphaSpectra.First(s => s.SpectrumId == tempId);
-                        csmCreator.BetaSpectrum = spectraCreator.ToSearchBetaSpectra.First(s => s.SpectrumId == tempId);
+                        csmCreator.AlphaSpectrum = alphaSpectra[tempId];
+                        csmCreator.BetaSpectrum = betaSpectra[tempId];
                         var alpha = alphaResults[tempId];
                         var beta = betaResults[tempId];
                         var alphaTargets = CsmProcessingHelpers.RemoveDuplicateHits(alpha.resultsFirstSearchTarget, duplicateComparer, TopNPeptides.Value);
