@@ -57,6 +57,10 @@ public class ExampleRun
         return this;
     }
 
+    /// <summary>The Search node's best-scoring CSM of a scan.</summary>
+    public CrosslinkSpectrumMatchDo Best(int scan) =>
+        SearchOutput.Received.Single().Where(x => x.CrosslinkSpectrumMatch.FirstScan == scan).MaxElement(x => x.CombinedScore);
+
     public static string[] Rows(string csv) => File.ReadAllLines(csv).Skip(1).ToArray();
 }
 
@@ -91,7 +95,7 @@ public class WorkflowTests : IClassFixture<DefaultRun>
         var csmDos = Assert.Single(_run.SearchOutput.Received);
         foreach (var (scan, a, siteA, b, siteB) in ExampleRun.Shipped)
         {
-            var top = csmDos.Where(x => x.CrosslinkSpectrumMatch.FirstScan == scan).MaxElement(x => x.CombinedScore);
+            var top = _run.Best(scan);
             Assert.False(top.AlphaDecoy || top.BetaDecoy);
             var csm = top.CrosslinkSpectrumMatch;
             Assert.Equal(new[] { (a, siteA), (b, siteB) }.OrderBy(x => x.Item1),
@@ -120,8 +124,7 @@ public class WorkflowTests : IClassFixture<DefaultRun>
         Assert.Equal(4, kept.Count);
         foreach (var csm in kept)
         {
-            var best = _run.SearchOutput.Received.Single().Where(x => x.CrosslinkSpectrumMatch.FirstScan == csm.FirstScan).MaxElement(x => x.CombinedScore);
-            Assert.Equal(best.CsmId, csm.ID);
+            Assert.Equal(_run.Best(csm.FirstScan).CsmId, csm.ID);
             Assert.Equal(csm.FirstScan == 104 ? MatchConfidence.Low : MatchConfidence.High, csm.MatchConfidence);
         }
     }
