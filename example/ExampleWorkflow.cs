@@ -42,7 +42,9 @@ namespace MIVEVEX.MS_Annika.Example
             // An MGF file holds no MS1 scans, so the precursor's isotope candidates are computed.
             Detector.UseTheoreticalMs1Peaks.Value = true;
             Search.FastaDatabase.Values = new List<FastaFile> { new FastaFile(Path.GetFullPath(fastaPath)) };
-            Exporter.OutputFolder.Value = outputFolder;
+            // The exporter takes a last part with an extension for a file name; the ending separator
+            // keeps a folder such as "out.1" a folder.
+            Exporter.OutputFolder.Value = Path.TrimEndingDirectorySeparator(Path.GetFullPath(outputFolder)) + Path.DirectorySeparatorChar;
         }
 
         /// <summary>Returns the path of the CSV file that the exporter wrote.</summary>

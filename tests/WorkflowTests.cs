@@ -46,7 +46,7 @@ public class ExampleRun
     {
         foreach (var file in new[] { "example.mgf", "example.fasta" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(Folder, file));
-        Workflow = new ExampleWorkflow(Path.Combine(Folder, "example.fasta"), Path.Combine(Folder, "out"));
+        Workflow = new ExampleWorkflow(Path.Combine(Folder, "example.fasta"), Path.Combine(Folder, "out.1"));
         Workflow.Detector.AddChild(DetectorOutput);
         Workflow.Search.AddChild(SearchOutput);
     }
@@ -132,6 +132,7 @@ public class WorkflowTests : IClassFixture<DefaultRun>
     [Fact]
     public void Exporter_WritesExtendedAndBasicCsv_LeavingTheDecoyOut()
     {
+        Assert.Equal(Path.Combine(_run.Folder, "out.1"), Path.GetDirectoryName(_run.Csv));
         var extended = ExampleRun.Rows(_run.Csv);
         Assert.Equal(3, extended.Length);
         foreach (var (scan, a, siteA, b, siteB) in ExampleRun.Shipped)
