@@ -145,6 +145,11 @@ namespace MIVEVEX.MS_Annika.Search
                 MaximumPepLength: MaximumPeptideLength.Value, ssChargeStatesStart: chargeStart, ssChargeStatesEnd: chargeEnd, IsCrosslinkSearch: true);
 
             var duplicateComparer = new SequenceAndModificationsEqualityComparer();
+            (PrecusorResults, bool)[] UniqueHits(SpectrumMatchesCollection results) => new[]
+            {
+                (CsmProcessingHelpers.RemoveDuplicateHits(results.resultsFirstSearchTarget, duplicateComparer, TopNPeptides.Value), false),
+                (CsmProcessingHelpers.RemoveDuplicateHits(results.resultsFirstSearchDecoy, duplicateComparer, TopNPeptides.Value), true)
+            };
             foreach (var batch in _xlSpectra.Select((x, i) => new { x, i }).GroupBy(x => x.i / maxSpectra, x => x.x))
             {
                 var spectraCreator = new SearchSpectraCreator(Ms1Tolerance.ToTolerance());
@@ -163,16 +168,11 @@ namespace MIVEVEX.MS_Annika.Search
                     {
                         csmCreator.AlphaSpectrum = alphaSpectra[tempId];
                         csmCreator.BetaSpectrum = betaSpectra[tempId];
-                        var alpha = alphaResults[tempId];
-                        var beta = betaResults[tempId];
-                        var alphaTargets = CsmProcessingHelpers.RemoveDuplicateHits(alpha.resultsFirstSearchTarget, duplicateComparer, TopNPeptides.Value);
-                        var alphaDecoys = CsmProcessingHelpers.RemoveDuplicateHits(alpha.resultsFirstSearchDecoy, duplicateComparer, TopNPeptides.Value);
-                        var betaTargets = CsmProcessingHelpers.RemoveDuplicateHits(beta.resultsFirstSearchTarget, duplicateComparer, TopNPeptides.Value);
-                        var betaDecoys = CsmProcessingHelpers.RemoveDuplicateHits(beta.resultsFirstSearchDecoy, duplicateComparer, TopNPeptides.Value);
-                        csmCreator.CreateCsms(alphaTargets, alphaTargets.Keys.ToList(), false, betaTargets, betaTargets.Keys.ToList(), false);
-                        csmCreator.CreateCsms(alphaTargets, alphaTargets.Keys.ToList(), false, betaDecoys, betaDecoys.Keys.ToList(), true);
-                        csmCreator.CreateCsms(alphaDecoys, alphaDecoys.Keys.ToList(), true, betaTargets, betaTargets.Keys.ToList(), false);
-                        csmCreator.CreateCsms(alphaDecoys, alphaDecoys.Keys.ToList(), true, betaDecoys, betaDecoys.Keys.ToList(), true);
+                        // Target/target, target/decoy, decoy/target and decoy/decoy pairs, in that order.
+                        var betaHits = UniqueHits(betaResults[tempId]);
+                        foreach (var (alphaHits, isAlphaDecoy) in UniqueHits(alphaResults[tempId]))
+                            foreach (var (hits, isBetaDecoy) in betaHits)
+                                csmCreator.CreateCsms(alphaHits, alphaHits.Keys.ToList(), isAlphaDecoy, hits, hits.Keys.ToList(), isBetaDecoy);
                     }
                     csmCreator.CommitData();
                     csmCreator.Reset();
