@@ -62,7 +62,7 @@ namespace MIVEVEX.MS_Annika.Example
             var before = DateTime.Now.AddSeconds(-1);
             Exporter.OnNodeInitialized();
             Exporter.Process();
-            return new DirectoryInfo(Path.GetFullPath(Exporter.OutputFolder.Value)).GetFiles("*.csv")
+            return new DirectoryInfo(Exporter.OutputFolder.Value).GetFiles("*.csv")
                 .Where(f => f.LastWriteTime >= before).OrderBy(f => f.LastWriteTime).LastOrDefault()?.FullName;
         }
 
