@@ -33,12 +33,13 @@ public class SearchEngineTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private MSAmandaEngine CreateEngine() =>
+    private MSAmandaEngine CreateEngine(int maxRank = 5, params string[] targetPaths) =>
         new MSAmandaEngine("", "", 1.0, 1000,
-            new List<FastaDBFile> { new FastaDBFile(new AFastaFile(_targetPath, "target")) { fastaDecoy = new AFastaFile(_decoyPath, "decoy") } },
+            (targetPaths.Length > 0 ? targetPaths : new[] { _targetPath })
+                .Select(p => new FastaDBFile(new AFastaFile(p, "target")) { fastaDecoy = new AFastaFile(_decoyPath, "decoy") }).ToList(),
             new InstrumentSetting(), new Enzyme { Name = "Trypsin", CleavageSites = "KR", CleavageInhibitors = "P", Offset = 1 }, true,
             new Tolerance(10, MassUnit.PPM), new Tolerance(0.02, MassUnit.DALTON), new List<Modification>(),
-            MissedCleavages: 2, MaxRank: 5, MinimumPepLength: 6, MaximumPepLength: 30);
+            MissedCleavages: 2, MaxRank: maxRank, MinimumPepLength: 6, MaximumPepLength: 30);
 
     /// <summary>Charge-2 spectrum of the peptide: its precursor and all singly charged b and y ions.</summary>
     private static Spectrum SpectrumOf(string peptide, int id)
@@ -86,6 +87,21 @@ public class SearchEngineTests : IDisposable
         // Decoy references are filed under the decoy FASTA, protein 2 there.
         Assert.Equal(new[] { 2 }, decoyHit.ProteinReferences[_decoyPath][true]);
         Assert.False(decoyHit.ProteinReferences.ContainsKey(_targetPath));
+    }
+
+    [Fact]
+    public void PerformSearch_TwoDatabases_BetterScoreOfTheSecondTakesTheOnlyRank()
+    {
+        // Same composition, so both fit the precursor; the first database holds only the worse match.
+        var first = Path.Combine(_dir, "first.fasta");
+        var second = Path.Combine(_dir, "second.fasta");
+        File.WriteAllText(first, ">sp|P1|SHUFFLED\nSEVILSIVLEK\n");
+        File.WriteAllText(second, ">sp|P2|TRUE\nELVISLIVESK\n");
+
+        var results = CreateEngine(1, first, second).PerformSearch(new List<Spectrum> { SpectrumOf("ELVISLIVESK", 1) });
+
+        var best = Assert.Single(results[1].resultsFirstSearchTarget);
+        Assert.Equal("ELVISLIVESK", Sequence(Assert.Single(best.Value)));
     }
 
     [Fact]

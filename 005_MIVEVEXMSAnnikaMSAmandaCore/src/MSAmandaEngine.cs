@@ -538,7 +538,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                         if ((valueElms.Count >= this.MaxRank) && (valueElms.Last<KeyValuePair<double, List<Peptide>>>().Key < scoreItem.Key))
                                             continue;
                                         valueElms.Add(scoreItem.Key, scoreItem.Value);
-                                        while (valueElms.Count >= this.MaxRank)
+                                        while (valueElms.Count > this.MaxRank)
                                         {
                                             valueElms.Remove(valueElms.Last<KeyValuePair<double, List<Peptide>>>().Key);
                                         }
