@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using MIVEVEX.MS_Annika.MS_Amanda.Utils;
+using MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils;
+using MIVEVEX.MS_Annika.Search.Data;
+using MIVEVEX.MS_Annika.Search.DataCreators;
 using MIVEVEX.MS_Annika.Utils.Data;
 using MIVEVEX.MS_Annika.Utils.EntityUtilities;
 using MIVEVEX.MS_Annika.Utils.ReportEntities;
@@ -12,8 +16,10 @@ using MIVEVEX.MS_Annika.Validator;
 using MIVEVEX.MS_Annika.Validator.Data;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
+using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.Proteomics;
 using MSnSpectrumInfo = Thermo.PD.EntityDataFramework.MSnSpectrumInfo;
+using CrosslinkSpectrumMatch = Thermo.PD.EntityDataFramework.CrosslinkSpectrumMatch;
 using Xunit;
 
 public class UtilsRuleTests
@@ -29,7 +35,8 @@ public class UtilsRuleTests
 
     private static double Mz(double mass, int z) => mass / z + Proton;
 
-    private static (List<CrosslinkDoublets> Found, List<ReportDoubletItem> Persisted, MSnSpectrumInfo Info) FindDoublets(bool withHeavyPeaks)
+    private static (List<CrosslinkDoublets> Found, List<ReportDoubletItem> Persisted, MSnSpectrumInfo Info, Spectrum Spectrum) FindDoublets(
+        bool withHeavyPeaks, bool secondPair = false)
     {
         var crosslinker = new Crosslinker("DSSO", Complete, Alkene, Spacing) { AcceptedDoubletDistances = new List<double> { Spacing } };
         var ms2 = new Tolerance(10, MassUnit.PPM);
@@ -50,19 +57,28 @@ public class UtilsRuleTests
             peaks.Add(new AMassCentroid(Mz(MassAlpha + Alkene + Spacing, 2), 800, 2));
             peaks.Add(new AMassCentroid(Mz(MassBeta + Alkene + Spacing, 2), 700, 2));
         }
+        if (secondPair)
+        {
+            // A second alpha/beta split of the same precursor: 150 Da moved from beta to alpha.
+            foreach (var mass in new[] { MassAlpha + 150, MassBeta - 150 })
+            {
+                peaks.Add(new AMassCentroid(Mz(mass + Alkene, 2), 600, 2));
+                peaks.Add(new AMassCentroid(Mz(mass + Alkene + Spacing, 2), 500, 2));
+            }
+        }
         var spectrum = new Spectrum(11, SpectrumId, new Precursor(Mz(Precursor, 4), 4, 1e6, true), 10.0,
             peaks.OrderBy(p => p.Position).ToList(), "raw", "raw", 1, null,
             new List<ViablePrecursorPeak> { new ViablePrecursorPeak(Precursor, 0) });
 
         var found = processor.IdentifyCrosslinkDoubletsCombined(spectrum);
         processor.PersistDoublets();
-        return (found, eds.ReadAll<ReportDoubletItem>().ToList(), info);
+        return (found, eds.ReadAll<ReportDoubletItem>().ToList(), info, spectrum);
     }
 
     [Fact]
     public void DoubletProcessor_FindsDssoDoubletPairMatchingPrecursor_AndPersistsIt()
     {
-        var (found, persisted, info) = FindDoublets(withHeavyPeaks: true);
+        var (found, persisted, info, _) = FindDoublets(withHeavyPeaks: true);
 
         var doublet = Assert.Single(found);
         var tol = new Tolerance(10, MassUnit.PPM);
@@ -91,11 +107,30 @@ public class UtilsRuleTests
     [Fact]
     public void DoubletProcessor_SpectrumWithoutDoubletSpacing_YieldsNothing()
     {
-        var (found, persisted, info) = FindDoublets(withHeavyPeaks: false);
+        var (found, persisted, info, _) = FindDoublets(withHeavyPeaks: false);
 
         Assert.Empty(found);
         Assert.Empty(persisted);
         Assert.Null(info.AdditionalValues.GetValue("FoundDoublets"));
+    }
+
+    [Fact]
+    public void TwoDoubletPairsMatchingThePrecursor_BothGiveSearchSpectraAndFragmentMassPairs()
+    {
+        var (found, _, _, spectrum) = FindDoublets(withHeavyPeaks: true, secondPair: true);
+        Assert.Equal(2, found.Count);
+        var tolerance = new Tolerance(10, MassUnit.PPM);
+
+        var creator = new SearchSpectraCreator(tolerance);
+        creator.CreateAlphaBetaSpectraForSpectrum(new CrosslinkSpectrumDo(spectrum, found));
+        Assert.Equal(2, creator.SpectrumIdToTempIdMapping[SpectrumId].Count);
+        var alphaMasses = creator.ToSearchAlphaSpectra.Select(s => s.Precursor.UnChargedMass).OrderBy(m => m).ToList();
+        Assert.Equal(MassAlpha, alphaMasses[0], 3);
+        Assert.Equal(MassAlpha + 150, alphaMasses[1], 3);
+
+        // Without a precursor mass no pair is filtered out before grouping.
+        var pairCreator = new MinToPrecursorFragmentMassPairCreator(new FragmentMassPairComparer(tolerance), new MassTolerance(10, MassToleranceUnit.ppm));
+        Assert.Equal(2, pairCreator.CreateAndReduceFragmentMassPairs(found).Count);
     }
 
     [Fact]
@@ -104,6 +139,22 @@ public class UtilsRuleTests
         var parsed = Crosslinker.ParseCrosslinker("DSSO:158.00376,54.01056,31.97207");
 
         Assert.Equal(Tuple.Create("DSSO", 158.00376, 54.01056, 31.97207), parsed);
+
+        // The same dot-formatted masses under a culture whose decimal separator is a comma.
+        var previous = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Assert.Equal(parsed, Crosslinker.ParseCrosslinker("DSSO:158.00376,54.01056,31.97207"));
+            Assert.Equal(new List<double> { 31.97207 }, Crosslinker.ParseDoubletDistances(new[] { "31.97207" }, _ => { }));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 
     [Theory]
@@ -141,6 +192,19 @@ public class UtilsRuleTests
         var noDecoys = calculator.CalculateConfidences(tuples.Where(t => !t.IsDecoy).ToList());
         Assert.All(noDecoys.Values, c => Assert.Equal(MatchConfidence.Unknown, c));
         Assert.Single(messages);
+    }
+
+    [Fact]
+    public void CsmComparer_HigherCombinedScoreFirst_NullEntryKeptFirst()
+    {
+        var comparer = new CsmDoDescendingComparer(1e-9);
+        CrosslinkSpectrumMatchDo Csm(double combined) =>
+            new CrosslinkSpectrumMatchDo(new CrosslinkSpectrumMatch(), null, null, 1, 1, false, false, combined, 0, 0);
+        var list = new List<CrosslinkSpectrumMatchDo> { Csm(2), null, Csm(5) };
+
+        list.Sort(comparer);
+
+        Assert.Equal(new double?[] { null, 5, 2 }, list.Select(x => x?.CombinedScore));
     }
 
     private static Peptide ModifiedPeptide(string sequence, params (int Slot, Modification Mod)[] mods)

@@ -571,10 +571,10 @@ namespace MIVEVEX.MS_Annika.Validator
 
                 css.Add(csi);
 
-                // Each CSM data object of the file is linked to both its file row and the total
-                // row, so the total row only links items from files that passed.
-                cConnections.AddAll(csmDos.Select(x => Tuple.Create(x.CrosslinkSpectrumMatch, csi)));
-                cConnections.AddAll(csmDos.Select(x => Tuple.Create(x.CrosslinkSpectrumMatch, totalCsi)));
+                // Each stored CSM of the file is linked to both its file row and the total row, so
+                // the total row only links items from files that passed.
+                cConnections.AddAll(csms.Select(x => Tuple.Create(x, csi)));
+                cConnections.AddAll(csms.Select(x => Tuple.Create(x, totalCsi)));
                 xlConnections.AddAll(xlDos.Select(x => Tuple.Create(x, csi)));
                 xlConnections.AddAll(xlDos.Select(x => Tuple.Create(x, totalCsi)));
             }

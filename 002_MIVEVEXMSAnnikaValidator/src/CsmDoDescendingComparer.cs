@@ -21,10 +21,15 @@ namespace MIVEVEX.MS_Annika.Validator
 
         public int Compare(CrosslinkSpectrumMatchDo x, CrosslinkSpectrumMatchDo y)
         {
-            // A null x ties with a null y and sorts before any non-null y.
+            // A null ties with a null and sorts before any non-null match.
             if (ReferenceEquals(x, null))
             {
                 return ReferenceEquals(y, null) ? 0 : -1;
+            }
+
+            if (ReferenceEquals(y, null))
+            {
+                return 1;
             }
 
             // If we are within the Score Tolerance, consider the PepA/PepB Scores.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace MIVEVEX.MS_Annika.Utils.Data
@@ -45,9 +46,9 @@ namespace MIVEVEX.MS_Annika.Utils.Data
                 // The tuple order is name, complete, light, addition, which matches the
                 // Crosslinker constructor arguments.
                 if (crosslinkerMasses.Length >= 3 &&
-                    double.TryParse(crosslinkerMasses.First(), out var completeMass) &&
-                    double.TryParse(crosslinkerMasses.ElementAt(1), out var lightCompleteMass) &&
-                    double.TryParse(crosslinkerMasses.ElementAt(2), out var massAddition))
+                    double.TryParse(crosslinkerMasses.First(), NumberStyles.Float, CultureInfo.InvariantCulture, out var completeMass) &&
+                    double.TryParse(crosslinkerMasses.ElementAt(1), NumberStyles.Float, CultureInfo.InvariantCulture, out var lightCompleteMass) &&
+                    double.TryParse(crosslinkerMasses.ElementAt(2), NumberStyles.Float, CultureInfo.InvariantCulture, out var massAddition))
                 {
                     return new Tuple<string, double, double, double>(crosslinkerName, completeMass, lightCompleteMass, massAddition);
                 }
@@ -74,7 +75,7 @@ namespace MIVEVEX.MS_Annika.Utils.Data
                 foreach (var selectedMass in doubletDifferenceGroupSplit.ElementAt(1).Split(','))
                 {
                     // if parsing the masses does not fail, add the mass to the list of selected masses
-                    if (!double.TryParse(selectedMass, out var distance)) continue;
+                    if (!double.TryParse(selectedMass, NumberStyles.Float, CultureInfo.InvariantCulture, out var distance)) continue;
                     
                     if (!deltaList.ContainsKey(group))
                         deltaList.Add(group, new List<double>());
@@ -109,7 +110,7 @@ namespace MIVEVEX.MS_Annika.Utils.Data
             foreach (var selectedMass in selectedMasses)
             {
                 // if parsing the masses does not fail, add the mass to the list of selected masses
-                if (double.TryParse(selectedMass, out var mass))
+                if (double.TryParse(selectedMass, NumberStyles.Float, CultureInfo.InvariantCulture, out var mass))
                 {
                     massList.Add(mass);
                 }

@@ -32,11 +32,12 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
         public List<FragmentMassPair> CreateAndReduceFragmentMassPairs(List<CrosslinkDoublets> doublets, double precursorMass = double.NaN)
         {
             // The window is centred on precursorMass, and filtering happens before grouping, so
-            // pairs outside the window never affect a group's representative.
+            // pairs outside the window never affect a group's representative. Without a precursor
+            // mass (NaN) no pair is filtered out.
             var bounds = Ms2Tolerance.GetRange(precursorMass);
             return doublets
                     .Select(x => x.ToFragmentMassPair())
-                    .Where(x => bounds.IsValueInside(x.TotalMass))
+                    .Where(x => double.IsNaN(precursorMass) || bounds.IsValueInside(x.TotalMass))
                     .GroupBy(x => x, Comparer)
                     .Select(x => SelectionFunction(x, precursorMass))
                     .ToList();

@@ -94,7 +94,8 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
             float memSize;
             try
             {
-                memSize = new System.Diagnostics.PerformanceCounter("Memory", "Available MBytes").NextValue();
+                using (var counter = new System.Diagnostics.PerformanceCounter("Memory", "Available MBytes"))
+                    memSize = counter.NextValue();
             }
             catch (Exception)
             {

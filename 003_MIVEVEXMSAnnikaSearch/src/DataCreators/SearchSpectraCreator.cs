@@ -88,6 +88,8 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators
         {
             var spectrum = spectrumDo.Spectrum;
             var currentSpecId = spectrum.SpectrumId;
+            // The loop rewrites the precursor for each kept pair, so the measured mass is read first.
+            var measuredMass = spectrum.Precursor.UnChargedMass;
 
             foreach (var precursorMassPair in precursorMassPairs)
             {
@@ -100,7 +102,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators
                 // Keeps a pair only if the alpha mass plus the beta mass plus the crosslinker mass
                 // equals the measured uncharged mass within tolerance. For example, 1500 + 1200 +
                 // 158 = 2858 passes against a measured 2858.
-                if (!_tolerance.EqualWithTolerance(spectrum.Precursor.UnChargedMass,
+                if (!_tolerance.EqualWithTolerance(measuredMass,
                     ChemicalUtils.CalculateUnchargedMass(precursorMassPair.AlphaPrecursor, precursorMassPair.AlphaCharge, true) +
                     ChemicalUtils.CalculateUnchargedMass(precursorMassPair.BetaPrecursor, precursorMassPair.BetaCharge, true) +
                     precursorMassPair.Doublets.Crosslinker.CompleteMass)) continue;
