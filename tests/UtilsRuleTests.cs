@@ -31,7 +31,7 @@ public class UtilsRuleTests
     private static readonly double Proton = ChemicalUtils.Chemicals["p"].MonoMass;
     private static readonly double Water = 2 * ChemicalUtils.Chemicals["H"].MonoMass + ChemicalUtils.Chemicals["O"].MonoMass;
     // alkene + thiol + water make up the whole linker, so the precursor is alpha + beta + linker.
-    private static readonly double Precursor = MassAlpha + MassBeta + Complete;
+    private static readonly double PrecursorMass = MassAlpha + MassBeta + Complete;
 
     private static double Mz(double mass, int z) => mass / z + Proton;
 
@@ -66,9 +66,9 @@ public class UtilsRuleTests
                 peaks.Add(new AMassCentroid(Mz(mass + Alkene + Spacing, 2), 500, 2));
             }
         }
-        var spectrum = new Spectrum(11, SpectrumId, new Precursor(Mz(Precursor, 4), 4, 1e6, true), 10.0,
+        var spectrum = new Spectrum(11, SpectrumId, new Precursor(Mz(PrecursorMass, 4), 4, 1e6, true), 10.0,
             peaks.OrderBy(p => p.Position).ToList(), "raw", "raw", 1, null,
-            new List<ViablePrecursorPeak> { new ViablePrecursorPeak(Precursor, 0) });
+            new List<ViablePrecursorPeak> { new ViablePrecursorPeak(PrecursorMass, 0) });
 
         var found = processor.IdentifyCrosslinkDoubletsCombined(spectrum);
         processor.PersistDoublets();
@@ -94,7 +94,7 @@ public class UtilsRuleTests
         var pair = doublet.ToFragmentMassPair();
         Assert.Equal(MassAlpha, pair.AlphaUnchargedMass, 3);
         Assert.Equal(MassBeta, pair.BetaUnchargedMass, 3);
-        Assert.Equal(Precursor, pair.TotalMass, 3);
+        Assert.Equal(PrecursorMass, pair.TotalMass, 3);
 
         Assert.NotEmpty(persisted);
         Assert.All(persisted, x => Assert.Equal(SpectrumId, x.SpectrumId));
