@@ -34,9 +34,7 @@ namespace MIVEVEX.MS_Annika.Detector
                     break;
             }
 
-            var result = new Tolerance(value, unit);
-
-            return result;
+            return new Tolerance(value, unit);
         }
     }
 }
