@@ -72,9 +72,9 @@ namespace MIVEVEX.MS_Annika.xiViewExporter
         /// </summary>
         protected static bool TryGet<T>(CrosslinkSpectrumMatch csm, string propertyName, out T value)
         {
-            if (csm.AdditionalValues.TryGetValue(propertyName, out var obj) && obj is T variable)
+            if (csm.AdditionalValues.TryGetValue(propertyName, out var obj) && obj is T typedValue)
             {
-                value = variable;
+                value = typedValue;
                 return true;
             }
             value = default(T);
@@ -93,7 +93,7 @@ namespace MIVEVEX.MS_Annika.xiViewExporter
             if(TryGet(csm, key, out string propertyString))
             {
                 list = propertyString.Split(';')
-                    .Select(x => int.TryParse(x, out var variable) ? variable + linkerPositionInPeptide : -1)
+                    .Select(x => int.TryParse(x, out var position) ? position + linkerPositionInPeptide : -1)
                     .ToList();
             }
             return string.Join(";", list);
