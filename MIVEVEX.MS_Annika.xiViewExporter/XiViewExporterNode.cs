@@ -110,8 +110,7 @@ namespace MIVEVEX.MS_Annika.xiViewExporter
             var regexFile = new Regex(@"[\\/:*?""<>| ]");
             // Strips path separators, colons, the other forbidden characters and spaces, then
             // drops any extension: "my export.csv" becomes "myexport".
-            var fileName = Path.GetFileNameWithoutExtension(regexFile.Replace(OutputFileName.Value, ""));
-            _fileName = fileName;
+            _fileName = Path.GetFileNameWithoutExtension(regexFile.Replace(OutputFileName.Value, ""));
 
             base.OnNodeInitialized();
         }
