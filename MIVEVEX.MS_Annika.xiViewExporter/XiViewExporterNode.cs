@@ -141,7 +141,7 @@ namespace MIVEVEX.MS_Annika.xiViewExporter
                 {
                     writer.WriteLine(ReportItemBase.GetHeader(kind));
                     var isFirstCrossLinking = true;
-                    foreach (var (crosslinking, csms) in crosslinksWithCsms)
+                    foreach (var (crosslink, csms) in crosslinksWithCsms)
                     {
                         if (isFirstCrossLinking)
                         {
@@ -154,13 +154,13 @@ namespace MIVEVEX.MS_Annika.xiViewExporter
                             {
                                 if (kind == ReportItemKind.Basic)
                                 {
-                                    var reportItem = new BasicReportItem(csm, crosslinking);
+                                    var reportItem = new BasicReportItem(csm, crosslink);
                                     if (!reportItem.IsDecoy())
                                         writer.WriteLine(reportItem.CsvString());
                                 }
                                 else if (kind == ReportItemKind.Extended)
                                 {
-                                    var reportItem = new ExtendedReportItem(csm, crosslinking, rank++);
+                                    var reportItem = new ExtendedReportItem(csm, crosslink, rank++);
                                     if (!reportItem.IsDecoy())
                                         writer.WriteLine(reportItem.CsvString());
                                 }
@@ -176,13 +176,13 @@ namespace MIVEVEX.MS_Annika.xiViewExporter
                             }
                             if (kind == ReportItemKind.Basic)
                             {
-                                var reportItem = new BasicReportItem(topCsm, crosslinking);
+                                var reportItem = new BasicReportItem(topCsm, crosslink);
                                 if (!reportItem.IsDecoy())
                                     writer.WriteLine(reportItem.CsvString());
                             }
                             else if (kind == ReportItemKind.Extended)
                             {
-                                var reportItem = new ExtendedReportItem(topCsm, crosslinking, 1);
+                                var reportItem = new ExtendedReportItem(topCsm, crosslink, 1);
                                 if (!reportItem.IsDecoy())
                                     writer.WriteLine(reportItem.CsvString());
                             }
