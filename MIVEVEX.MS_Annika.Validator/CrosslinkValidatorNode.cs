@@ -376,7 +376,7 @@ namespace MIVEVEX.MS_Annika.Validator
         private void CalculateAndPersistProteinSequenceCoverage()
         {
             // update coverage
-            var prots = EntityDataService.CreateEntityItemReader()
+            var csmsWithProteins = EntityDataService.CreateEntityItemReader()
                 .ReadAllFlat<CrosslinkSpectrumMatch, TargetProtein>();
 
 
@@ -385,9 +385,9 @@ namespace MIVEVEX.MS_Annika.Validator
             // included.
             var coverageMap = new Dictionary<string, Tuple<TargetProtein, List<string>>>();
 
-            foreach (var prot in prots)
+            foreach (var csmWithProteins in csmsWithProteins)
             {
-                var (csm, proteins) = prot;
+                var (csm, proteins) = csmWithProteins;
                 foreach (var targetProtein in proteins)
                 {
                     // Only the first protein per accession is stored; later CSMs just add
@@ -403,7 +403,7 @@ namespace MIVEVEX.MS_Annika.Validator
             // Coverage comes from ProteinCoverageCalculator over the protein sequence and the
             // collected peptides, and is keyed by UniqueSequenceID because the store update uses
             // that key.
-            var accCoverage = coverageMap.ToDictionary(x => x.Value.Item1.UniqueSequenceID,
+            var coverageBySequenceId = coverageMap.ToDictionary(x => x.Value.Item1.UniqueSequenceID,
                 x => ProteinCoverageCalculator.Coverage(x.Value.Item1.Sequence, x.Value.Item2));
 
             var coverageProperty =
@@ -411,24 +411,24 @@ namespace MIVEVEX.MS_Annika.Validator
 
             // Writes coverage only for proteins linked to a remaining CSM; other proteins keep
             // their stored values.
-            ProcessingServices.EntityDataStorageService.UpdateItems(coverageProperty, accCoverage);
+            ProcessingServices.EntityDataStorageService.UpdateItems(coverageProperty, coverageBySequenceId);
 
 
             // create GridPropertyValues
-            var eds = new MIVEVEX.MS_Annika.Utils.EntityUtilities.EntityDataStorageServiceHelper<TargetProtein>(ProcessingServices.EntityDataStorageService, ProcessingNodeInfo, WorkflowID);
+            var helper = new MIVEVEX.MS_Annika.Utils.EntityUtilities.EntityDataStorageServiceHelper<TargetProtein>(ProcessingServices.EntityDataStorageService, ProcessingNodeInfo, WorkflowID);
 
             // Sequence length becomes an extra grid column, shown with format "0".
             var valueLenDict = coverageMap.ToDictionary(x => x.Value.Item1.UniqueSequenceID,
                 x => x.Value.Item1.Sequence.Length);
 
-            eds.UpdatePropertyWithValuesNoWorkflow("Sequence Length", valueLenDict, format: "0", maxValue: int.MaxValue,
+            helper.UpdatePropertyWithValuesNoWorkflow("Sequence Length", valueLenDict, format: "0", maxValue: int.MaxValue,
                 visibility: GridVisibility.TreeTable);
         }
 
         private void FillPsmConfidenceField()
         {
             // CSM id to confidence; only CSMs that went through FDR have an entry.
-            var tmp = _csmConfidences.ToDictionary(x => x.Item1, x => x.Item2);
+            var confidenceByCsmId = _csmConfidences.ToDictionary(x => x.Item1, x => x.Item2);
 
             // Each entry pairs a CSM still in the store with its connected target PSMs.
             var spectrumMatchsAndListOfPsms = EntityDataService.CreateEntityItemReader()
@@ -442,7 +442,7 @@ namespace MIVEVEX.MS_Annika.Validator
 
                 // CSMs without a computed confidence give their PSMs no confidence, but those PSMs
                 // are still kept by the set below.
-                if (tmp.TryGetValue(csm.ID, out var conf))
+                if (confidenceByCsmId.TryGetValue(csm.ID, out var conf))
                 {
                     // Every connected PSM inherits its CSM's confidence, keyed by PeptideID.
                     psmConfidences.AddAll(listOfPsms.Select(x => Tuple.Create(((PeptideSpectrumMatch)x).PeptideID, conf)));
@@ -641,10 +641,10 @@ namespace MIVEVEX.MS_Annika.Validator
             // Removals affect only the store; the groups and _topCsmDos still hold these entries.
             EntityDataService.RemoveItems(toRemove);
 
-            var eds = new MIVEVEX.MS_Annika.Utils.EntityUtilities.EntityDataStorageServiceHelper<CrosslinkSpectrumMatch>(ProcessingServices.EntityDataStorageService, ProcessingNodeInfo, WorkflowID);
+            var helper = new MIVEVEX.MS_Annika.Utils.EntityUtilities.EntityDataStorageServiceHelper<CrosslinkSpectrumMatch>(ProcessingServices.EntityDataStorageService, ProcessingNodeInfo, WorkflowID);
 
             // Written as the "Delta Cn" column with two decimals.
-            eds.UpdatePropertyWithValues("Delta Cn", values, format: "0.00", maxValue: 1100,
+            helper.UpdatePropertyWithValues("Delta Cn", values, format: "0.00", maxValue: 1100,
                 visibility: GridVisibility.TreeTable);
         }
 
