@@ -483,9 +483,8 @@ namespace MIVEVEX.MS_Annika.Validator
 
             // Crosslinks
             var allXls = EntityDataService.CreateEntityItemReader().ReadAll<Crosslinks>().ToList();
-            // Despite its name this groups all cross-links by confidence across files; it feeds
-            // only the totals.
-            var perFileXls = allXls
+            // Groups all cross-links by confidence across files; it feeds only the totals.
+            var xlCountsByConfidence = allXls
                 .GroupBy(x => x.AdditionalValues.GetValue("Confidence"),
                     x => x).ToDictionary(x => x.Key, x => x.Count());
             // Cross-links per file, using the file id held in their additional values.
@@ -495,10 +494,10 @@ namespace MIVEVEX.MS_Annika.Validator
 
             // Files that have both received spectra and received CSMs; a file also needs stored
             // CSMs and cross-links, which the loop checks.
-            var consensus = perFileSpecs.Keys.Intersect(perFileCsmDos.Keys);
+            var sharedFileIds = perFileSpecs.Keys.Intersect(perFileCsmDos.Keys);
 
-            var css = new List<CrosslinkSummaryItem>();
-            var cConnections = new List<Tuple<CrosslinkSpectrumMatch, CrosslinkSummaryItem>>();
+            var summaryItems = new List<CrosslinkSummaryItem>();
+            var csmConnections = new List<Tuple<CrosslinkSpectrumMatch, CrosslinkSummaryItem>>();
             var xlConnections = new List<Tuple<Crosslinks, CrosslinkSummaryItem>>();
 
 
@@ -525,16 +524,16 @@ namespace MIVEVEX.MS_Annika.Validator
                 NumFoundIntralinks = linkTypeCounts.TryGetValue(CrosslinkType.Intralink, out var numIntra) ? numIntra : 0,
 
                 NumFoundCrosslinks = allXls.Count,
-                NumFoundMediumOrHighCrosslinks = (perFileXls.TryGetValue(MatchConfidence.Medium, out var numMedXls) ? numMedXls : 0) +
-                                                 (perFileXls.TryGetValue(MatchConfidence.High, out var numHighXls) ? numHighXls : 0),
-                NumFoundHighCrosslinks = perFileXls.TryGetValue(MatchConfidence.High, out var numHighXls2) ? numHighXls2 : 0
+                NumFoundMediumOrHighCrosslinks = (xlCountsByConfidence.TryGetValue(MatchConfidence.Medium, out var numMedXls) ? numMedXls : 0) +
+                                                 (xlCountsByConfidence.TryGetValue(MatchConfidence.High, out var numHighXls) ? numHighXls : 0),
+                NumFoundHighCrosslinks = xlCountsByConfidence.TryGetValue(MatchConfidence.High, out var numHighXls2) ? numHighXls2 : 0
             };
 
             // The total row is inserted even when no file passes the checks below.
-            css.Add(totalCsi);
+            summaryItems.Add(totalCsi);
 
 
-            foreach (var fileId in consensus)
+            foreach (var fileId in sharedFileIds)
             {
                 // Files that fail any lookup get no summary row and no connections, including none
                 // to the total row.
@@ -547,7 +546,7 @@ namespace MIVEVEX.MS_Annika.Validator
 
                 // Per-file cross-link counts by confidence, the same way the totals are computed.
                 var xlsConfidence = xlDos.GroupBy(x => x.AdditionalValues.GetValue("Confidence"), x => x).ToDictionary(x => x.Key, x => x.Count());
-                var linkTypeCounts2 = csms.GroupBy(x => x.LinkType, x => x).ToDictionary(x => x.Key, x => x.Count());
+                var fileLinkTypeCounts = csms.GroupBy(x => x.LinkType, x => x).ToDictionary(x => x.Key, x => x.Count());
 
                 // File name and path come from the first stored CSM; the list is non-empty because
                 // its group exists.
@@ -561,28 +560,28 @@ namespace MIVEVEX.MS_Annika.Validator
                     NumMediumCsms = csms.Count(x => x.MatchConfidence == MatchConfidence.High || x.MatchConfidence == MatchConfidence.Medium),
                     NumHighCsms = csms.Count(x => x.MatchConfidence == MatchConfidence.High),
                     NumTopCsms = csms.Count,
-                    NumFoundInterlinks = linkTypeCounts2.TryGetValue(CrosslinkType.Interlink, out var numInter2) ? numInter2 : 0,
-                    NumFoundIntralinks = linkTypeCounts2.TryGetValue(CrosslinkType.Intralink, out var numIntra2) ? numIntra2 : 0,
+                    NumFoundInterlinks = fileLinkTypeCounts.TryGetValue(CrosslinkType.Interlink, out var numInter2) ? numInter2 : 0,
+                    NumFoundIntralinks = fileLinkTypeCounts.TryGetValue(CrosslinkType.Intralink, out var numIntra2) ? numIntra2 : 0,
                     NumFoundCrosslinks = xlDos.Count,
                     NumFoundMediumOrHighCrosslinks = (xlsConfidence.TryGetValue(MatchConfidence.Medium, out var numMedXls2) ? numMedXls2 : 0) + 
                                                      (xlsConfidence.TryGetValue(MatchConfidence.High, out var numHighXls3) ? numHighXls3 : 0),
                     NumFoundHighCrosslinks = xlsConfidence.TryGetValue(MatchConfidence.High, out var numHighXls4) ? numHighXls4 : 0
                 };
 
-                css.Add(csi);
+                summaryItems.Add(csi);
 
                 // Each stored CSM of the file is linked to both its file row and the total row, so
                 // the total row only links items from files that passed.
-                cConnections.AddAll(csms.Select(x => Tuple.Create(x, csi)));
-                cConnections.AddAll(csms.Select(x => Tuple.Create(x, totalCsi)));
+                csmConnections.AddAll(csms.Select(x => Tuple.Create(x, csi)));
+                csmConnections.AddAll(csms.Select(x => Tuple.Create(x, totalCsi)));
                 xlConnections.AddAll(xlDos.Select(x => Tuple.Create(x, csi)));
                 xlConnections.AddAll(xlDos.Select(x => Tuple.Create(x, totalCsi)));
             }
 
             // Rows are inserted before the connections that refer to them.
-            EntityDataService.InsertItems(css);
+            EntityDataService.InsertItems(summaryItems);
 
-            EntityDataService.ConnectItems(cConnections);
+            EntityDataService.ConnectItems(csmConnections);
             EntityDataService.ConnectItems(xlConnections);
         }
 
