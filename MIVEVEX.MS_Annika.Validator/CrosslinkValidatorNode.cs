@@ -616,23 +616,22 @@ namespace MIVEVEX.MS_Annika.Validator
                 // A single CSM has no competitor and gets delta 0.
                 if (csmDos.Count == 1)
                 {
-                    var tmp = csmDos.First();
-                    values.Add(tmp.CsmId, 0.0);
+                    values.Add(csmDos.First().CsmId, 0.0);
                 }
                 else if (csmDos.Any())
                 {
                     // The last CSM has no lower neighbour and so no value from the loop; with a
                     // filter below 1 it is removed, otherwise it gets 1.0. In the 10, 8, 2 example
                     // with filter 0.5 the 2 is removed.
-                    var tmp = csmDos.Last();
+                    var lastCsmDo = csmDos.Last();
 
                     if (DeltaCnFilter.Value < 1.0)
                     { 
-                        toRemove.Add(tmp.CrosslinkSpectrumMatch);
+                        toRemove.Add(lastCsmDo.CrosslinkSpectrumMatch);
                     }
                     else
                     {
-                        values.Add(tmp.CsmId, 1.0);
+                        values.Add(lastCsmDo.CsmId, 1.0);
                     }
                 }
             }
