@@ -711,26 +711,26 @@ namespace MIVEVEX.MS_Annika.Validator
                 SendAndLogErrorMessage("Different number of alpha and beta confidences.");
             }
 
-            var csmConfidences2 = CalculateConfidenceTuple.CombineAlphaBetaConfidences(alphaConfidences, betaConfidences);
+            var combinedConfidences = CalculateConfidenceTuple.CombineAlphaBetaConfidences(alphaConfidences, betaConfidences);
 
             // use min alpha/beta confidence to calculate csmLevelFDR on the remainder
             // e.g. CSMs with two low confidence ids should be removed before
             var csmDoMap = csmDos.ToDictionary(x => x.CsmId, x => x);
             // Splits CSMs by whether the combined alpha/beta confidence is above Low, compared by
             // enum integer value; the lookup maps each back to its data object.
-            var lost = csmConfidences2.ToLookup(x => (int)x.Item2 > (int)MatchConfidence.Low, x => csmDoMap[x.Item1]);
+            var csmDosByAboveLow = combinedConfidences.ToLookup(x => (int)x.Item2 > (int)MatchConfidence.Low, x => csmDoMap[x.Item1]);
 
             // Only the CSMs above Low get a second, combined FDR run.
-            var onlyMayBe = lost[true].Select(CalculateConfidenceTuple.FromCsmDo).ToList();
+            var aboveLowTuples = csmDosByAboveLow[true].Select(CalculateConfidenceTuple.FromCsmDo).ToList();
 
-            var toRemove = lost[false];
+            var toRemove = csmDosByAboveLow[false];
 
-            SendAndLogMessage($"separate alpha/beta FDR resulted in {csmDos.Count - onlyMayBe.Count} CSMs" +
-                              $" with low or unknown confidence. calculating FDR on the remaining {onlyMayBe.Count} CSMs.");
+            SendAndLogMessage($"separate alpha/beta FDR resulted in {csmDos.Count - aboveLowTuples.Count} CSMs" +
+                              $" with low or unknown confidence. calculating FDR on the remaining {aboveLowTuples.Count} CSMs.");
 
             // CSMs at or below Low are recorded as Low without a further FDR run.
             _csmConfidences.AddAll(toRemove.Select(x => Tuple.Create(x.CsmId, MatchConfidence.Low)));
-            _csmConfidences.AddAll(_csmLevelFdrCalculator.CalculateConfidencesList(onlyMayBe));
+            _csmConfidences.AddAll(_csmLevelFdrCalculator.CalculateConfidencesList(aboveLowTuples));
         }
         
         private void FillCsmConfidenceField()
