@@ -790,11 +790,11 @@ namespace MIVEVEX.MS_Annika.Validator
             // below all rely on.
             var csmCompare = new CsmDoDescendingComparer(1e-09);
 
-            foreach (var value in _scanAndFileIdToCsmDos.Values)
+            foreach (var csmDoGroup in _scanAndFileIdToCsmDos.Values)
             {
-                value.Sort(csmCompare);
+                csmDoGroup.Sort(csmCompare);
                 // The first element after sorting is the group's top CSM.
-                _topCsmDos.Add(value.First());
+                _topCsmDos.Add(csmDoGroup.First());
             }
             // Control reaches here only with groups and top list built; a missing parent throws
             // above instead.
