@@ -33,23 +33,23 @@ namespace MIVEVEX.MS_Annika.Validator
         {
             // GroupBy creates a key only for flags that occur, so a missing key means no matches
             // of that kind; an empty list has no keys and returns an empty result.
-            var numDict = tuples
+            var countByIsDecoy = tuples
                 .GroupBy(x => x.IsDecoy)
                 .ToDictionary(x => x.Key, x => x.Count());
 
-            if (!numDict.ContainsKey(false))
+            if (!countByIsDecoy.ContainsKey(false))
             {
                 SendAndLogMessage("No targets found! Assigning Unknown confidence...");
                 return tuples.Select(x => Tuple.Create(x.Id, MatchConfidence.Unknown)).ToList();
             }
-            if (!numDict.ContainsKey(true))
+            if (!countByIsDecoy.ContainsKey(true))
             {
                 SendAndLogMessage("No decoys found! Assigning Unknown confidence...");
                 return tuples.Select(x => Tuple.Create(x.Id, MatchConfidence.Unknown)).ToList();
             }
             var confidenceTuples = new List<Tuple<int, MatchConfidence>>();
-            var targetCount = numDict[false];
-            var decoyCount = numDict[true];
+            var targetCount = countByIsDecoy[false];
+            var decoyCount = countByIsDecoy[true];
             // Starts as the ratio over the whole list, because no match has been visited yet.
             var fdr = decoyCount / (double)targetCount;
             var confidence = MatchConfidence.Low;
