@@ -97,7 +97,7 @@ namespace MIVEVEX.MS_Annika.Validator.DataCreators
                 // Only the CSM with the largest CombinedScore shapes the crosslink; the others add
                 // only to the PSM count, modifications and connections.
                 var topCsm = csms.MaxElement(x => x.CombinedScore);
-                var topPsm = topCsm.CrosslinkSpectrumMatch;
+                var topCsmEntity = topCsm.CrosslinkSpectrumMatch;
                 var crosslinkId = _eds.NextId<Crosslinks>();
                 // A decoy side gets position -1, which CalculateFdr later uses to drop decoys.
                 // Accessions start empty and LinkType starts as INTRA;
@@ -106,12 +106,12 @@ namespace MIVEVEX.MS_Annika.Validator.DataCreators
                 {
                     ID = crosslinkId,
                     WorkflowId = _workflowId,
-                    SequenceA = CreateSequenceWithPosition(topPsm.SequenceA, topPsm.CrosslinkerPositionA),
-                    SequenceB = CreateSequenceWithPosition(topPsm.SequenceB, topPsm.CrosslinkerPositionB),
-                    Crosslinker = topPsm.Crosslinker,
+                    SequenceA = CreateSequenceWithPosition(topCsmEntity.SequenceA, topCsmEntity.CrosslinkerPositionA),
+                    SequenceB = CreateSequenceWithPosition(topCsmEntity.SequenceB, topCsmEntity.CrosslinkerPositionB),
+                    Crosslinker = topCsmEntity.Crosslinker,
                     NumberPsms = csms.Count,
-                    PositionA = topCsm.AlphaDecoy ? -1 : topPsm.CrosslinkerPositionA,
-                    PositionB = topCsm.BetaDecoy ? -1 : topPsm.CrosslinkerPositionB,
+                    PositionA = topCsm.AlphaDecoy ? -1 : topCsmEntity.CrosslinkerPositionA,
+                    PositionB = topCsm.BetaDecoy ? -1 : topCsmEntity.CrosslinkerPositionB,
                     AccessionA = "",
                     AccessionB = "",
                     ProteinDescriptionA = "",
@@ -137,7 +137,7 @@ namespace MIVEVEX.MS_Annika.Validator.DataCreators
                 // Modifications are merged over all CSMs in the group, not just the top one.
                 _modificationsA.Add(crosslinkId, ModificationStringCalculator.CreateModificationsForMultiplePeptides(csms.Select(x => x.PeptideAlpha)));
                 _modificationsB.Add(crosslinkId, ModificationStringCalculator.CreateModificationsForMultiplePeptides(csms.Select(x => x.PeptideBeta)));
-                _spectrumFileId.Add(crosslinkId, topPsm.SpectrumFileId);
+                _spectrumFileId.Add(crosslinkId, topCsmEntity.SpectrumFileId);
 
                 // FDR works on one tuple per crosslink, scored by the top CSM.
                 _fdrCalcTuples.Add(CalculateConfidenceTuple.Create(topCsm.CombinedScore, crosslinkId, isDecoy));
