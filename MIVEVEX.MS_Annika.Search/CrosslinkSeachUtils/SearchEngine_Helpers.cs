@@ -81,10 +81,8 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
         /// </summary>
         public static void GetStartEndChargesSs(out int chargeStart, out int chargeEnd)
         {
-            int f = 2;
-            int t = 3;
-            chargeStart = f;
-            chargeEnd = t;
+            chargeStart = 2;
+            chargeEnd = 3;
         }
 
         public static void GetProteinSpectraNumbers(Enzyme enzyme, out int maxNoProteins, out int maxNoSpectra, int nrOfModifs)
@@ -160,12 +158,12 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
         /// digits directly followed by a percent sign. A string holding "25%" yields 0.25, and a
         /// null string yields 1.0.
         /// </summary>
-        public static double GetRatio(string p)
+        public static double GetRatio(string text)
         {
-            if (p == null)
+            if (text == null)
                 return 1.0;
             Regex pattern = new Regex(@"(\d+)\%");
-            Match match = pattern.Match(p);
+            Match match = pattern.Match(text);
             if (match.Groups.Count > 1)
             {
                 return (double.Parse(match.Groups[1].Value) / 100);
@@ -195,11 +193,11 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                     var target = modif.Modification.ModificationTargets.Single(t => t.AminoAcid.OneLetterCode == aa.OneLetterCode);
                     // Neutral loss masses are copied in the target's enumeration order.
                     double[] neutrals = new double[target.NeutralLosses.Count()];
-                    int neuNum = 0;
+                    int neutralLossIndex = 0;
                     foreach (var neuLoss in target.NeutralLosses)
                     {
-                        neutrals[neuNum] = neuLoss.MonoisotopicMass;
-                        neuNum++;
+                        neutrals[neutralLossIndex] = neuLoss.MonoisotopicMass;
+                        neutralLossIndex++;
                     }
                     if (fix || !fixedAAs.Contains(aa.OneLetterCode))
                     {
@@ -230,11 +228,11 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                 {
                     var target = modif.Modification.ModificationTargets.Single(t => t.AminoAcid.OneLetterCode == aa.OneLetterCode);
                     double[] neutrals = new double[target.NeutralLosses.Count()];
-                    int neuNum = 0;
+                    int neutralLossIndex = 0;
                     foreach (var neuLoss in target.NeutralLosses)
                     {
-                        neutrals[neuNum] = neuLoss.MonoisotopicMass;
-                        neuNum++;
+                        neutrals[neutralLossIndex] = neuLoss.MonoisotopicMass;
+                        neutralLossIndex++;
                     }
                     Modification myModif = new Modification(modif.Modification.Abbreviation, modif.Modification.Name, modif.Modification.DeltaMonoisotopicMass, modif.Modification.DeltaAverageMass, target.AminoAcid.OneLetterCode, fix, neutrals, nTerm, cTerm, modif.Modification.ID, protein, semiFixed);
 
@@ -253,26 +251,26 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
         /// </summary>
         public static Tolerance ToTolerance(this MassToleranceParameter pdTolerance)
         {
-            double t = pdTolerance.Value.Tolerance;
-            MassUnit u;
+            double tolerance = pdTolerance.Value.Tolerance;
+            MassUnit unit;
             switch (pdTolerance.Value.Unit)
             {
                 case MassToleranceUnit.Daltons:
                 case MassToleranceUnit.ElectronVolts:
-                    u = MassUnit.DALTON;
+                    unit = MassUnit.DALTON;
                     break;
                 case MassToleranceUnit.PartsPerMillion:
-                    u = MassUnit.PPM;
+                    unit = MassUnit.PPM;
                     break;
                 case MassToleranceUnit.MilliDaltons:
-                    t = t * 0.001;
-                    u = MassUnit.DALTON;
+                    tolerance = tolerance * 0.001;
+                    unit = MassUnit.DALTON;
                     break;
                 default:
-                    u = MassUnit.DALTON;
+                    unit = MassUnit.DALTON;
                     break;
             }
-            return new Tolerance(t, u);
+            return new Tolerance(tolerance, unit);
         }
     }
 }
