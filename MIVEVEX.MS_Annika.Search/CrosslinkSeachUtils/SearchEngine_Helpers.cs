@@ -38,10 +38,9 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                     // The helper is chosen by the strategy string and built for the given enzyme
                     // and file. The result of DoTransform, which receives recalculateDecoys,
                     // becomes the path of a decoy file named "decoy".
-                    AFastaFile decoyFile = new AFastaFile(
+                    fdbFile.fastaDecoy = new AFastaFile(
                     FastaFileHelperFactory.GetFastaFileHelperForString(
                         decoyGenerationStrategy, enzyme, file).DoTransform(recalculateDecoys), "decoy");
-                    fdbFile.fastaDecoy = decoyFile;
                 }
                 fastaFiles.Add(fdbFile);
             }
@@ -207,8 +206,7 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                                 continue;
                             fixedAAs.Add(aa.OneLetterCode);
                         }
-                        Modification myModif = new Modification(modif.Modification.Abbreviation, modif.Modification.Name, modif.Modification.DeltaMonoisotopicMass, modif.Modification.DeltaAverageMass, aa.OneLetterCode, fix, neutrals, nTerm, cTerm, modif.Modification.ID);
-                        myModifs.Add(myModif);
+                        myModifs.Add(new Modification(modif.Modification.Abbreviation, modif.Modification.Name, modif.Modification.DeltaMonoisotopicMass, modif.Modification.DeltaAverageMass, aa.OneLetterCode, fix, neutrals, nTerm, cTerm, modif.Modification.ID));
                     }
 
                 }
@@ -234,9 +232,7 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                         neutrals[neutralLossIndex] = neuLoss.MonoisotopicMass;
                         neutralLossIndex++;
                     }
-                    Modification myModif = new Modification(modif.Modification.Abbreviation, modif.Modification.Name, modif.Modification.DeltaMonoisotopicMass, modif.Modification.DeltaAverageMass, target.AminoAcid.OneLetterCode, fix, neutrals, nTerm, cTerm, modif.Modification.ID, protein, semiFixed);
-
-                    myModifs.Add(myModif);
+                    myModifs.Add(new Modification(modif.Modification.Abbreviation, modif.Modification.Name, modif.Modification.DeltaMonoisotopicMass, modif.Modification.DeltaAverageMass, target.AminoAcid.OneLetterCode, fix, neutrals, nTerm, cTerm, modif.Modification.ID, protein, semiFixed));
                 }
             }
         }
