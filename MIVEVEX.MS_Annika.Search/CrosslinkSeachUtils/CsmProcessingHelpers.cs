@@ -43,7 +43,7 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                 {
                     // The second-search dictionaries start empty, and this method does not fill
                     // them.
-                    var tmpCollection = new SpectrumMatchesCollection
+                    results[origSpectrumId] = new SpectrumMatchesCollection
                     {
                         spectrum = origSpectra[origSpectrumId],
                         resultsFirstSearchTarget = new PrecusorResults(),
@@ -51,7 +51,6 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                         resultsSecondSearchDecoy = new Dictionary<double, PrecusorResults>(),
                         resultsSecondSearchTarget = new Dictionary<double, PrecusorResults>()
                     };
-                    results[origSpectrumId] = tmpCollection;
                 }
 
                 // Every temporary id must be a key in allResultsUncondensed, otherwise the indexer
