@@ -93,7 +93,7 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
         {
             // An empty input is returned as the same instance, not as a copy.
             if (targetHits.Count == 0) return targetHits;
-            var removedResults = new PrecusorResults
+            var remainingResults = new PrecusorResults
             {
                 numberOfPeptideCandidates = targetHits.numberOfPeptideCandidates
             };
@@ -101,44 +101,44 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
             // Each list is copied, so removing peptides below leaves the input's lists untouched.
             foreach (var entry in targetHits)
             {
-                removedResults.Add(entry.Key, new List<Peptide>(entry.Value));
+                remainingResults.Add(entry.Key, new List<Peptide>(entry.Value));
             }
 
             // All peptides under the smallest key are kept, and they seed the set of seen sequence
             // and modification combinations.
-            var minimum = removedResults.Keys.Min();
-            var setOfResults =
-                new HashSet<Tuple<byte[], Modification[]>>(removedResults[minimum]
+            var minimum = remainingResults.Keys.Min();
+            var seenCombinations =
+                new HashSet<Tuple<byte[], Modification[]>>(remainingResults[minimum]
                     .Select(p => new Tuple<byte[], Modification[]>(p.Sequence, p.Modifications)),
                     comparer);
 
-            var tmpHashes = new HashSet<Tuple<byte[], Modification[]>>(comparer);
+            var newCombinations = new HashSet<Tuple<byte[], Modification[]>>(comparer);
 
             var toRemove = new List<double>();
             var indicesToRemove = new List<int>();
-            foreach (var key in removedResults.Keys.OrderBy(x => x).Skip(1))
+            foreach (var key in remainingResults.Keys.OrderBy(x => x).Skip(1))
             {
                 // Once topN distinct combinations have been seen, every larger key is dropped
                 // whole. Example with topN 3: key 1.0 holds P and Q, and key 2.0 holds P and R. P
                 // is removed from 2.0 and R is added to the set. At key 3.0 the set already has
                 // three entries, so 3.0 is removed.
-                if (setOfResults.Count >= topN)
+                if (seenCombinations.Count >= topN)
                 {
                     toRemove.Add(key);
                 }
                 else
                 {
-                    tmpHashes.Clear();
+                    newCombinations.Clear();
                     indicesToRemove.Clear();
-                    var peptides = removedResults[key];
+                    var peptides = remainingResults[key];
                     for (var i = 0; i < peptides.Count; i++)
                     {
-                        var continueAddHash = new Tuple<byte[], Modification[]>(peptides[i].Sequence, peptides[i].Modifications);
+                        var combination = new Tuple<byte[], Modification[]>(peptides[i].Sequence, peptides[i].Modifications);
                         // A peptide is compared only with peptides under smaller keys, so two
                         // equal peptides under the same key both stay.
-                        if (!setOfResults.Contains(continueAddHash, comparer))
+                        if (!seenCombinations.Contains(combination, comparer))
                         {
-                            tmpHashes.Add(continueAddHash);
+                            newCombinations.Add(combination);
                         }
                         else
                         {
@@ -148,7 +148,7 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
         
                     // A key is removed whole if all its peptides were seen before or its list is
                     // empty.
-                    if (tmpHashes.Count == 0)
+                    if (newCombinations.Count == 0)
                     {
                         toRemove.Add(key);
                     }
@@ -162,17 +162,17 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                             peptides.RemoveAt(index);
                         }
 
-                        setOfResults.AddAll(tmpHashes);
+                        seenCombinations.AddAll(newCombinations);
                     }
                 }
             }
 
             foreach (var k in toRemove)
             {
-                removedResults.Remove(k);
+                remainingResults.Remove(k);
             }
 
-            return removedResults;
+            return remainingResults;
         }
     }
 }
