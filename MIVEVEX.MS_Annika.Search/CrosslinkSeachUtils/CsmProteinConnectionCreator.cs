@@ -65,23 +65,23 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
                 // throws.
                 var idToProteinDictionary = _fastaToProteinIdToProteinMapping[fastaProteinReferences.Key];
                 var proteins = fastaProteinReferences.Value.SelectMany(x => x.Value);
-                var targetDictionary = GetTargetDictionary(isAlpha);
+                var csmIdToProteinAndLocation = GetCsmIdToProteinAndLocation(isAlpha);
                 foreach (var id in proteins)
                 {
                     // Protein ids that are missing from the mapping are skipped, and a CSM gets a
                     // list only when at least one protein is found. Calling this twice for the
                     // same CSM and side appends the proteins again.
                     if (!idToProteinDictionary.TryGetValue(id, out var protein)) continue;
-                    targetDictionary.AddIfNotContainsKey(csm.ID, new List<ProteinAndLocation<T>>());
+                    csmIdToProteinAndLocation.AddIfNotContainsKey(csm.ID, new List<ProteinAndLocation<T>>());
                     // An ordinal IndexOf returns only the first occurrence, and it returns -1 when
                     // the sequence is not in the protein.
                     var startPosition = protein.Sequence.IndexOf(Encoding.Default.GetString(peptide.Sequence), StringComparison.Ordinal);
-                    targetDictionary[csm.ID].Add(new ProteinAndLocation<T>(protein, startPosition));
+                    csmIdToProteinAndLocation[csm.ID].Add(new ProteinAndLocation<T>(protein, startPosition));
                 }
             }
         }
 
-        private Dictionary<int, List<ProteinAndLocation<T>>> GetTargetDictionary(bool isAlpha) =>
+        private Dictionary<int, List<ProteinAndLocation<T>>> GetCsmIdToProteinAndLocation(bool isAlpha) =>
             !isAlpha ? _csmIdToProteinAndLocationBeta : _csmIdToProteinAndLocationAlpha;
 
         /**
@@ -92,9 +92,9 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
             // Writes the property "A in protein" or "B in protein". It passes the string "0", a
             // fixed domain number for each side, and hidden grid visibility.
             var key = alpha ? "A" : "B";
-            var alphaDomain = alpha ? 545 : 1045;
+            var maxValue = alpha ? 545 : 1045;
             _edssHelper.UpdatePropertyWithValues(key + " in protein", data, "0",
-                alphaDomain, GridVisibility.Hidden);
+                maxValue, GridVisibility.Hidden);
         }
 
         /**
@@ -117,7 +117,7 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
 
         public List<ProteinAndLocation<T>> GetCsmProteinReferences(bool alpha, int csmId)
         {
-            var data = GetTargetDictionary(alpha); 
+            var data = GetCsmIdToProteinAndLocation(alpha); 
             // Returns the stored list itself, so a caller's changes affect later persistence. An
             // unknown id gets a new empty list.
             return data.TryGetValue(csmId, out var references) ? references : new List<ProteinAndLocation<T>>();
