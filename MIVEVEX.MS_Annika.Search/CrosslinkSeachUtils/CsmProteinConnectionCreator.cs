@@ -117,10 +117,9 @@ namespace MIVEVEX.MS_Annika.Search.CrosslinkSeachUtils
 
         public List<ProteinAndLocation<T>> GetCsmProteinReferences(bool alpha, int csmId)
         {
-            var data = GetCsmIdToProteinAndLocation(alpha); 
             // Returns the stored list itself, so a caller's changes affect later persistence. An
             // unknown id gets a new empty list.
-            return data.TryGetValue(csmId, out var references) ? references : new List<ProteinAndLocation<T>>();
+            return GetCsmIdToProteinAndLocation(alpha).TryGetValue(csmId, out var references) ? references : new List<ProteinAndLocation<T>>();
         }
     }
 }
