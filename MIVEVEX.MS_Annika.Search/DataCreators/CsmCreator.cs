@@ -183,7 +183,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
 
         #region public methods
 
-        // PERFORMANCE INTESIVE TASK #11 
+        // PERFORMANCE INTESIVE TASK
         // This is only executed once per workflow
         public void FetchAndPrepareProteinsFromDb(ProcessingServices processingServices) {
             // Builds, per FASTA file, maps from protein ID to the persisted TargetProtein and
@@ -222,7 +222,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
             DecoyCreator = new CsmProteinConnectionCreator<DecoyProtein>(decoyIdsDict, _edssHelper);
         }
 
-        // PERFORMANCE INTESIVE TASK #12 
+        // PERFORMANCE INTESIVE TASK
         // This is only executed once per workflow
         public void FetchAlreadyPersistedSpectra() {
             // Loads every persisted doublet item. An ILookup returns an empty sequence for a
