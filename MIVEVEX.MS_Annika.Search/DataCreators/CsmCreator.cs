@@ -326,12 +326,11 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
                             // reported as 1 below.
                             var xlPosA = pepa.Modifications.ToList().FindIndex(x => x != null && _crosslinkerName.Equals(x.FullName));
                             var xlPosB = pepb.Modifications.ToList().FindIndex(x => x != null && _crosslinkerName.Equals(x.FullName));
-                            var xLMod = _crosslinkModificationPd.DeltaMonoisotopicMass;
                             // The expected precursor mass is the alpha and beta precursor masses
                             // plus the crosslinker delta plus PrecursorMassOffset times the mass
                             // of the "i" chemical entry; an offset of 0 leaves just the sum.
                             var calculatedMass = (AlphaSpectrum.Precursor.UnChargedMass
-                                                  + BetaSpectrum.Precursor.UnChargedMass + xLMod
+                                                  + BetaSpectrum.Precursor.UnChargedMass + _crosslinkModificationPd.DeltaMonoisotopicMass
                                                   + PrecursorMassOffset * ChemicalUtils.Chemicals["i"].MonoMass);
 
                             // A positive error means the summed mass exceeds the observed
