@@ -99,7 +99,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
         /// Doublet items keyed by (spectrum file ID, scan number); this is also null until
         /// FetchAlreadyPersistedSpectra runs.
         /// </summary>
-        private ILookup<System.Tuple<int, int>, ReportDoubletItem> _rdisLookupForFileAndScan;
+        private ILookup<System.Tuple<int, int>, ReportDoubletItem> _reportDoubletItemsByFileAndScan;
         private Dictionary<int, Modification> _modificationsDict;
         private Dictionary<int, double> _csmIdToUnchargedMassA;
         private Dictionary<int, double> _csmIdToUnchargedMassB;
@@ -227,7 +227,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
         public void FetchAlreadyPersistedSpectra() {
             // Loads every persisted doublet item. An ILookup returns an empty sequence for a
             // missing (file, scan) key, so later queries need no existence check.
-            _rdisLookupForFileAndScan = _entityDataService.CreateEntityItemReader().ReadAll<ReportDoubletItem>()
+            _reportDoubletItemsByFileAndScan = _entityDataService.CreateEntityItemReader().ReadAll<ReportDoubletItem>()
                 .ToLookup(x => System.Tuple.Create(x.SpectrumFileId, x.ScanNumber), x => x);
             // Spectrum infos are grouped by SpectrumFileID and then by SpectrumID; a spectrum ID
             // with several infos is later resolved with First().
@@ -271,7 +271,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
         private IEnumerable<ReportDoubletItem> GetReportDoubletItems(int rawFileId, int scan) {
             // Returns every doublet item recorded for the given raw file and scan, or an empty
             // sequence.
-            return _rdisLookupForFileAndScan[System.Tuple.Create(rawFileId, scan)];
+            return _reportDoubletItemsByFileAndScan[System.Tuple.Create(rawFileId, scan)];
         }
 
         private IEnumerable<ReportDoubletItem> GetReportDoubletItemsForCurrentSpectrum() {
@@ -281,7 +281,7 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
         public void ConnectMsnInfoItemsToDoublets() {
             // Any() throws on a null lookup, so FetchAlreadyPersistedSpectra has to run before
             // this method.
-            if (!_rdisLookupForFileAndScan.Any()) {
+            if (!_reportDoubletItemsByFileAndScan.Any()) {
                 // the fastest way to check if there are doublets in this search
                 return;
             }
