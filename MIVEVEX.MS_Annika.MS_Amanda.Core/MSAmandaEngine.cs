@@ -728,9 +728,9 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             {
                 // This snapshot is taken before precursor removal and deisotoping change the
                 // spectrum; the kept peaks take their intensities from it.
-                Dictionary<int, double> preparedFilterClone = new Dictionary<int, double>((IDictionary<int, double>)preparedSpectrum.Peaks);
+                Dictionary<int, double> preparedFilterClone = new Dictionary<int, double>(preparedSpectrum.Peaks);
                 // These pre-processing masses are the candidates checked in the final filter.
-                List<double> pepCopyPeaks = new List<double>((IEnumerable<double>)preparedSpectrum.Masses);
+                List<double> pepCopyPeaks = new List<double>(preparedSpectrum.Masses);
                 // Precursor removal and deisotoping affect the result only through which mass
                 // indices remain in Peaks, which is checked at the filter below.
                 SpectrumProcessor2.RemovePrecursor(preparedSpectrum, this.MaxNumberNeutralLossModifications, this.MaxNumberNeutralLoss, new List<Modification>(this.myModifs).ToArray(), this.UseMonoisotopicMass, this.M_MS2Tolerance);
@@ -773,7 +773,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 }
                 // One combined list of theoretical m/z values, whose peaks will be removed from
                 // the spectrum.
-                List<double> ionsTemp = new List<double>((IEnumerable<double>)ionsNoNLArr);
+                List<double> ionsTemp = new List<double>(ionsNoNLArr);
                 if (ionsWITHNLArr != null)
                 {
                     ionsTemp.AddRange(ionsWITHNLArr.Select(ion => ion.mz));
@@ -781,7 +781,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                     {
                         // Besides each ion's mz, every double enumerated from the ion itself is
                         // added as well.
-                        ionsTemp.AddRange(ionsWITHNLArr.SelectMany(a => (IEnumerable<double>)a));
+                        ionsTemp.AddRange(ionsWITHNLArr.SelectMany(a => a));
                     }
                 }
  
@@ -996,7 +996,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             // Step cnt lies cnt × d / charge above the peak, where d is the "i"
                             // entry's monoisotopic mass; for a peak at 500.0 with charge 2, step 3
                             // lies at 500.0 + 1.5·d.
-                            double mzValue = point.Position + ((ISOTOPE_MZ_DIFF * 1.0) / (1.0 * i)) * (cnt);
+                            double mzValue = point.Position + ISOTOPE_MZ_DIFF / i * cnt;
 
                             double isotopeLowerIndex = this.M_MS1Tolerance.CalculateLowerBound(mzValue);
                             double isotopeUpperIndex = this.M_MS1Tolerance.CalculateUpperBound(mzValue);
@@ -1207,7 +1207,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // strongest ones.
             var residualSpectrumPeaks = removePointsStillInCluster.OrderByDescending(c => c.Intensity).ToList();//Intensity sort order important later... Take care!
             //add most intensive peaks directly, mostly peaks out of the cluster requirement but important as well.
-            int maxPeaksToAdd = determineCharge ? residualSpectrumPeaks.Count() : (int)Math.Ceiling(((double)IntensityRankPercentThreshold / 100.0) * residualSpectrumPeaks.Count());
+            int maxPeaksToAdd = determineCharge ? residualSpectrumPeaks.Count() : (int)Math.Ceiling((IntensityRankPercentThreshold / 100.0) * residualSpectrumPeaks.Count());
 
             // The cap is every residual when charges are determined, otherwise ceil(percent/100 ×
             // count); 100% with 7 residuals gives 7, and 0% gives none.
