@@ -413,7 +413,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 {
                     // The keys are copied first so that removing entries inside the loop does not
                     // disturb the enumeration.
-                    double[] scores = ppScores.Value.Keys.ToArray<double>();
+                    double[] scores = ppScores.Value.Keys.ToArray();
                     int meld = scores.Length;
                     while (--meld >= 0)
                     {
@@ -535,12 +535,12 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                         // When the entry already holds MaxRank keys and the last
                                         // enumerated key is smaller than the new one, the new
                                         // score is skipped.
-                                        if ((valueElms.Count >= this.MaxRank) && (valueElms.Last<KeyValuePair<double, List<Peptide>>>().Key < scoreItem.Key))
+                                        if ((valueElms.Count >= this.MaxRank) && (valueElms.Last().Key < scoreItem.Key))
                                             continue;
                                         valueElms.Add(scoreItem.Key, scoreItem.Value);
                                         while (valueElms.Count > this.MaxRank)
                                         {
-                                            valueElms.Remove(valueElms.Last<KeyValuePair<double, List<Peptide>>>().Key);
+                                            valueElms.Remove(valueElms.Last().Key);
                                         }
                                         continue;
                                     }
