@@ -358,20 +358,16 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // of matchesForEachFastaFile belongs to fastaToSearch[k].
             foreach (FastaDBFile db in this.fastaToSearch)
             {
-                List<Result> searchResults = IdentifyPeptides(spectraMultiplexed, this.myEnzyme, db, second);
-                matchesForEachFastaFile.Add(searchResults);
+                matchesForEachFastaFile.Add(IdentifyPeptides(spectraMultiplexed, this.myEnzyme, db, second));
             }
         }
         //called by (PerformSingleSearchRound)
         private List<Result> IdentifyPeptides(List<Spectrum> spectraMultiplexed, Enzyme enz, FastaDBFile fastaDB, bool second)
         {
-            List<Spectrum> spectraMultiplexedT = spectraMultiplexed;
-            double enginusedSelector = this.UseCoresPercentage;
-           
             // A fresh MSAmanda instance is built per database and per round, with the directories
             // set through the object initializer after construction.
-            MSAmanda myIdentifier = new MSAmanda(fastaDB, enz, this.MissedCleavages, spectraMultiplexedT, this.UseDecoySearch,
-                this.MaxRank, enginusedSelector, this.myModifs, this.M_MS1Tolerance, this.M_MS2Tolerance, this.maxNumberProteins,
+            MSAmanda myIdentifier = new MSAmanda(fastaDB, enz, this.MissedCleavages, spectraMultiplexed, this.UseDecoySearch,
+                this.MaxRank, this.UseCoresPercentage, this.myModifs, this.M_MS1Tolerance, this.M_MS2Tolerance, this.maxNumberProteins,
                 this.PerformDeisotoping, this.MaxNumberNeutralLoss, this.MaxNumberNeutralLossModifications, this.MaxMultiplePrec, 
                 this.MaxNumberModSites, this.MinimumPepLength, this.MaximumPepLength, this.MaxNoModifs, this.MaxNoDynModifs, 
                 this.InstrumentSetting, this.UseMonoisotopicMass, this.IsCrosslinkSearch) 
@@ -706,8 +702,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // All changes below are made to the object returned by CloneForSS, not to the stored
             // spectrum.
             Spectrum preparedSpectrum = resultsCollection[originalSpectrumID].spectrum.CloneForSS();
-            SpectrumMatchesCollection spMatch = resultsCollection[originalSpectrumID];
-            System.Nullable<KeyValuePair<double, Peptide>> auxBestMatch = this.GetBestMatchForSpectrumCleaner(spMatch);
+            System.Nullable<KeyValuePair<double, Peptide>> auxBestMatch = this.GetBestMatchForSpectrumCleaner(resultsCollection[originalSpectrumID]);
             // A spectrum without a usable first-round match still enters the second round,
             // uncleaned.
             if (!auxBestMatch.HasValue)
@@ -1567,16 +1562,14 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         private void SendAndLogMessage(string message)
         {
             // Plain status messages pass false as the second argument.
-            MessageEventArgs args = new MessageEventArgs(message, false);
-            this.OnNewMessage(this, args);
+            this.OnNewMessage(this, new MessageEventArgs(message, false));
         }
 
         private void DebugLogMessage(string message)
         {
             // Debug messages pass true as the second argument; otherwise they travel the same
             // path.
-            MessageEventArgs args = new MessageEventArgs(message, true);
-            this.OnNewMessage(this, args);
+            this.OnNewMessage(this, new MessageEventArgs(message, true));
         }
         #endregion
 
