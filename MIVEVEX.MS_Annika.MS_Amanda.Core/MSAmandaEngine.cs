@@ -1060,10 +1060,9 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 // peaks, that is a start peak with fewer than two isotopes, is dissolved.
                 foreach (var cluster in clusters[charge].ToArray())
                 {
-                    var cl = cluster;
-                    if (cl.Count < 3)
+                    if (cluster.Count < 3)
                     {
-                        foreach (AMassCentroid m in cl)
+                        foreach (AMassCentroid m in cluster)
                         {
                             // A peak that belonged only to this cluster becomes a residual; a
                             // shared peak just loses this charge.
@@ -1089,26 +1088,25 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             {
                 foreach (var cluster in clusters[charge])//elements are the possible peaks, which can be seen as isotopes with a given charge
                 {
-                    var cl = cluster;
-                    if (cl.Count > 2)
+                    if (cluster.Count > 2)
                     {
-                        var averageIntensityWithinCluster = cl.Average(p => p.Intensity);
+                        var averageIntensityWithinCluster = cluster.Average(p => p.Intensity);
                         // A start peak under 30% of its first isotope is treated as not
                         // monoisotopic and removed. Starts of 100 and 400 remove the first peak,
                         // since 100 < 120.
-                        if (cl.Count > 1 && cl[0].Intensity < (cl[1].Intensity * 0.30))// obs 30% da unscharf gemessen wird im ersten peak oft kein peak gefunden oder er ist kleiner obwohl er eigentlich nen peak sein müsste?
+                        if (cluster.Count > 1 && cluster[0].Intensity < (cluster[1].Intensity * 0.30))// obs 30% da unscharf gemessen wird im ersten peak oft kein peak gefunden oder er ist kleiner obwohl er eigentlich nen peak sein müsste?
                         {
-                            if (point2Cluster.ContainsKey(cl[0].Position))
+                            if (point2Cluster.ContainsKey(cluster[0].Position))
                             {
-                                if (point2Cluster[cl[0].Position].Count > 1)
+                                if (point2Cluster[cluster[0].Position].Count > 1)
                                 {
-                                    point2Cluster[cl[0].Position].Remove(charge);
+                                    point2Cluster[cluster[0].Position].Remove(charge);
                                 }
                                 else
                                 {
-                                    removePointsStillInCluster.Add(cl[0]);
+                                    removePointsStillInCluster.Add(cluster[0]);
                                 }
-                                cl.RemoveAt(0);
+                                cluster.RemoveAt(0);
                             }
                             else
                             {
@@ -1120,21 +1118,21 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                         // intensity pattern fits, comparing each step's difference with the
                         // previous one.
                         bool lastFalling = false;
-                        double lastDelta = Math.Abs(cl[0].Intensity - cl[1].Intensity);
-                        for (int i = 1; i < cl.Count; i++)
+                        double lastDelta = Math.Abs(cluster[0].Intensity - cluster[1].Intensity);
+                        for (int i = 1; i < cluster.Count; i++)
                         {
-                            double intensityDelta = Math.Abs(cl[i - 1].Intensity - cl[i].Intensity);
-                            if (cl[i - 1].Intensity < cl[i].Intensity)
+                            double intensityDelta = Math.Abs(cluster[i - 1].Intensity - cluster[i].Intensity);
+                            if (cluster[i - 1].Intensity < cluster[i].Intensity)
                             {
                                 // A rise counts after a fall, when the jump exceeds twice the
                                 // previous difference, or when the previous peak is above 95% of
                                 // the current one. For example, 100 to 103 qualifies, since 97.85
                                 // < 100.
-                                if (lastFalling || intensityDelta > lastDelta * 2.0 || cl[i].Intensity * 0.95 < cl[i - 1].Intensity)
+                                if (lastFalling || intensityDelta > lastDelta * 2.0 || cluster[i].Intensity * 0.95 < cluster[i - 1].Intensity)
                                 {
-                                    if (point2Cluster[cl[i].Position].Count == 1)
+                                    if (point2Cluster[cluster[i].Position].Count == 1)
                                     {
-                                        this.AddSinglePeak(cl[i], charge, ret); //verschieben der gefundenen isotopen in Hauptset
+                                        this.AddSinglePeak(cluster[i], charge, ret); //verschieben der gefundenen isotopen in Hauptset
                                     }
                                     lastFalling = false;
                                 }
@@ -1145,11 +1143,11 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                 // so 100 to 85 is added and 100 to 70 is not.
                                 lastFalling = true;
                                 //change further removal..
-                                if ((cl[i - 1].Intensity * 0.8) < cl[i].Intensity)
+                                if ((cluster[i - 1].Intensity * 0.8) < cluster[i].Intensity)
                                 {
-                                    if (point2Cluster[cl[i].Position].Count == 1)
+                                    if (point2Cluster[cluster[i].Position].Count == 1)
                                     {
-                                        this.AddSinglePeak(cl[i], charge, ret); //verschieben der gefundenen isotopen in Hauptset
+                                        this.AddSinglePeak(cluster[i], charge, ret); //verschieben der gefundenen isotopen in Hauptset
                                     }
                                 }
                             }
@@ -1157,9 +1155,9 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             lastDelta = intensityDelta;
                         }
                         //remove last isotope peak, if it assigned to multiple clusters
-                        if (cl.Count < 3)
+                        if (cluster.Count < 3)
                         {
-                            foreach (AMassCentroid deltaPeak in cl)
+                            foreach (AMassCentroid deltaPeak in cluster)
                             {
                                 if (point2Cluster[deltaPeak.Position].Count == 1)
                                 {
@@ -1170,24 +1168,24 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                         else
                         {
                             //add large peaks
-                            if (point2Cluster[cl.ElementAt(0).Position].Count == 1 || point2Cluster[cl.ElementAt(0).Position].Max() == charge)
+                            if (point2Cluster[cluster.ElementAt(0).Position].Count == 1 || point2Cluster[cluster.ElementAt(0).Position].Max() == charge)
                             {
                                 // The start peak is added when it belongs to this charge alone or
                                 // this is its highest charge, together with the rest of the
                                 // cluster when charges are being determined.
                                 if (determineCharge)
                                 {
-                                    foreach (var peak in cl)
+                                    foreach (var peak in cluster)
                                         AddSinglePeak(peak, charge, ret);
                                 }
                                 else
-                                AddSinglePeak(cl.ElementAt(0), charge, ret);
+                                AddSinglePeak(cluster.ElementAt(0), charge, ret);
                             }
                         }
-                    }//EOF if (cl.Count > 2)
+                    }//EOF if (cluster.Count > 2)
                     else
                     {
-                        foreach (AMassCentroid smallPeak in cl)
+                        foreach (AMassCentroid smallPeak in cluster)
                         {
                             if (point2Cluster[smallPeak.Position].Count == 1)
                             {
