@@ -586,22 +586,22 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // Clones from every spectrum are gathered first and then searched together in a single
             // round.
             List<Spectrum> multiplexedList = new List<Spectrum>();
-            foreach (int kSPID in resultsCollection.Keys)
+            foreach (int spectrumId in resultsCollection.Keys)
             {
                 // The cleaned spectrum is built at most once per ID and cached on the collection;
                 // the clones below are made from it.
-                var tmpSpec = this.GetCleanedSpectrum(resultsCollection, kSPID);
-                if (tmpSpec != null)
+                var cleanedSpectrum = this.GetCleanedSpectrum(resultsCollection, spectrumId);
+                if (cleanedSpectrum != null)
                 {
                     SortedSet<double> c12PeaksForFiltering = new SortedSet<double>();
                     // By default the spectrum's own precursor peak list is used as delivered.
-                    var goodMs1Peaks = resultsCollection[kSPID].spectrum.PrecursorsPeaks;
+                    var goodMs1Peaks = resultsCollection[spectrumId].spectrum.PrecursorsPeaks;
                     // GetC12Peaks runs when MS1 deisotoping is on or the mode is NO_DEISOTOPING.
                     // Charges are taken from whole clusters only in AMANDA_DETERMINED mode, so
                     // under NO_DEISOTOPING the determineCharge argument is false.
                     if (this.DeisotopeMS1Peaks || this.ChargeDeterminationPrecursorPeaks == ChargeDeterminationAlgo.NO_DEISOTOPING)
                     {
-                        goodMs1Peaks = GetC12Peaks(goodMs1Peaks, tmpSpec.Precursor.MOverZ, (this.ChargeDeterminationPrecursorPeaks == ChargeDeterminationAlgo.AMANDA_DETERMINED));
+                        goodMs1Peaks = GetC12Peaks(goodMs1Peaks, cleanedSpectrum.Precursor.MOverZ, (this.ChargeDeterminationPrecursorPeaks == ChargeDeterminationAlgo.AMANDA_DETERMINED));
                     }
                     // Sorted ascending so that the rank below can be read off the position of each
                     // intensity.
@@ -620,7 +620,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                         {
                             // Each clone is a separate search entry whose precursor is replaced by
                             // this peak's position and charge.
-                            Spectrum spClone = tmpSpec.CreateMultiplexForSS();
+                            Spectrum spClone = cleanedSpectrum.CreateMultiplexForSS();
                             spClone.Precursor.SetMassCharge(precursorPeak.Position, precursorPeak.Charge, this.UseMonoisotopicMass); //using the precursor position derived from the c12Peaks, but with charge state 2/3 (as we assume them to be)
                             spClone.Precursor.Intensity = precursorPeak.Intensity;
                             // The most intense peak gets rank 1. With intensities [10, 20, 30],
@@ -629,7 +629,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             spClone.Precursor.Rank = intensities.Count - intensities.IndexOf(precursorPeak.Intensity);
                             // With ExcludeFirstPrecursor, a clone that repeats the spectrum's own
                             // precursor position and charge is not added.
-                            if (this.ExcludeFirstPrecursor && (precursorPeak.Position == tmpSpec.Precursor.MOverZ && tmpSpec.Precursor.Charge == spClone.Precursor.Charge)) //need to explicitly remove 1st precursor because it breaks cleaning
+                            if (this.ExcludeFirstPrecursor && (precursorPeak.Position == cleanedSpectrum.Precursor.MOverZ && cleanedSpectrum.Precursor.Charge == spClone.Precursor.Charge)) //need to explicitly remove 1st precursor because it breaks cleaning
                             {
                             }
                             else
@@ -647,11 +647,11 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                 // and 3.
                                 if (ssChargeStatesStartEnd[0] <= ssChargeState && ssChargeState <= ssChargeStatesStartEnd[1])
                                 {
-                                    Spectrum spClone = tmpSpec.CreateMultiplexForSS();
+                                    Spectrum spClone = cleanedSpectrum.CreateMultiplexForSS();
                                     spClone.Precursor.SetMassCharge(precursorPeak.Position, ssChargeState, this.UseMonoisotopicMass); //set the precursor charge state temporarily and compute precursor mass accordingly
                                     spClone.Precursor.Intensity = precursorPeak.Intensity;
                                     spClone.Precursor.Rank = intensities.Count - intensities.IndexOf(precursorPeak.Intensity);
-                                    if (this.ExcludeFirstPrecursor && (precursorPeak.Position == tmpSpec.Precursor.MOverZ && tmpSpec.Precursor.Charge == spClone.Precursor.Charge)) //need to explicitly remove 1st precursor because it breaks cleaning
+                                    if (this.ExcludeFirstPrecursor && (precursorPeak.Position == cleanedSpectrum.Precursor.MOverZ && cleanedSpectrum.Precursor.Charge == spClone.Precursor.Charge)) //need to explicitly remove 1st precursor because it breaks cleaning
                                     {
                                     }
                                     else
