@@ -702,30 +702,30 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // All changes below are made to the object returned by CloneForSS, not to the stored
             // spectrum.
             Spectrum preparedSpectrum = resultsCollection[originalSpectrumID].spectrum.CloneForSS();
-            System.Nullable<KeyValuePair<double, Peptide>> auxBestMatch = this.GetBestMatchForSpectrumCleaner(resultsCollection[originalSpectrumID]);
+            System.Nullable<KeyValuePair<double, Peptide>> bestMatch = this.GetBestMatchForSpectrumCleaner(resultsCollection[originalSpectrumID]);
             // A spectrum without a usable first-round match still enters the second round,
             // uncleaned.
-            if (!auxBestMatch.HasValue)
+            if (!bestMatch.HasValue)
             {
                 return preparedSpectrum;
             }
             // For example, an internal score of 0.01 becomes 20, which passes a threshold of 15.
-            double scoreCopy = InternalScore2MSAmandaScore(auxBestMatch.Value.Key);
+            double amandaScore = InternalScore2MSAmandaScore(bestMatch.Value.Key);
             // A spectrum whose match is too weak is returned without any peaks removed.
-            if (scoreCopy < this.AmandaScoreThresholdSecondSearch)
+            if (amandaScore < this.AmandaScoreThresholdSecondSearch)
             {
                 return preparedSpectrum;
             }
-            Peptide pepCopy = auxBestMatch.Value.Value;
+            Peptide bestPeptide = bestMatch.Value.Value;
             // A score between the second-search and peak-removal thresholds also leaves the
             // spectrum unchanged.
-            if (scoreCopy >= this.AmandaScoreThresholdPeakRemoval)
+            if (amandaScore >= this.AmandaScoreThresholdPeakRemoval)
             {
                 // This snapshot is taken before precursor removal and deisotoping change the
                 // spectrum; the kept peaks take their intensities from it.
-                Dictionary<int, double> preparedFilterClone = new Dictionary<int, double>(preparedSpectrum.Peaks);
+                Dictionary<int, double> peaksBeforeProcessing = new Dictionary<int, double>(preparedSpectrum.Peaks);
                 // These pre-processing masses are the candidates checked in the final filter.
-                List<double> pepCopyPeaks = new List<double>(preparedSpectrum.Masses);
+                List<double> massesBeforeProcessing = new List<double>(preparedSpectrum.Masses);
                 // Precursor removal and deisotoping affect the result only through which mass
                 // indices remain in Peaks, which is checked at the filter below.
                 SpectrumProcessor2.RemovePrecursor(preparedSpectrum, this.MaxNumberNeutralLossModifications, this.MaxNumberNeutralLoss, new List<Modification>(this.myModifs).ToArray(), this.UseMonoisotopicMass, this.M_MS2Tolerance);
@@ -753,107 +753,107 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                     cloneInstrumentSetting.UseWaterLosses != this.InstrumentSetting.UseWaterLosses ||
                     cloneInstrumentSetting.UseAmmoniaLosses != this.InstrumentSetting.UseAmmoniaLosses);
                 
-                double[] ionsNoNLArr = null;
-                IonWithNL[] ionsWITHNLArr = null;
+                double[] ionsNoNL = null;
+                IonWithNL[] ionsWithNL = null;
                 if (useSelfGeneratedIons)
                 {
                     // Recomputes the ions for the cloned setting, with the range bounds 0.0 and
                     // 5000.0 passed in.
-                    pepCopy.CalculateIons(out ionsNoNLArr, out ionsWITHNLArr, pepCopy.Sequence, pepCopy.Precursor.Charge, pepCopy.Modifications, this.MaxNumberNeutralLoss, this.MaxNumberNeutralLossModifications, cloneInstrumentSetting, 0.0, 5000.0, this.UseMonoisotopicMass);
+                    bestPeptide.CalculateIons(out ionsNoNL, out ionsWithNL, bestPeptide.Sequence, bestPeptide.Precursor.Charge, bestPeptide.Modifications, this.MaxNumberNeutralLoss, this.MaxNumberNeutralLossModifications, cloneInstrumentSetting, 0.0, 5000.0, this.UseMonoisotopicMass);
                 }
                 else
                 {
-                    ionsNoNLArr = pepCopy.IonsNoNL;
-                    ionsWITHNLArr = pepCopy.IonsWithNL;
+                    ionsNoNL = bestPeptide.IonsNoNL;
+                    ionsWithNL = bestPeptide.IonsWithNL;
                 }
                 // One combined list of theoretical m/z values, whose peaks will be removed from
                 // the spectrum.
-                List<double> ionsTemp = new List<double>(ionsNoNLArr);
-                if (ionsWITHNLArr != null)
+                List<double> ionsToRemove = new List<double>(ionsNoNL);
+                if (ionsWithNL != null)
                 {
-                    ionsTemp.AddRange(ionsWITHNLArr.Select(ion => ion.mz));
+                    ionsToRemove.AddRange(ionsWithNL.Select(ion => ion.mz));
                     if (this.RemoveAmmoniaLosses || this.RemoveWaterLosses) // this is necessary when running a NL search where only part of the modifications ar reported as neutral loss
                     {
                         // Besides each ion's mz, every double enumerated from the ion itself is
                         // added as well.
-                        ionsTemp.AddRange(ionsWITHNLArr.SelectMany(a => a));
+                        ionsToRemove.AddRange(ionsWithNL.SelectMany(a => a));
                     }
                 }
  
-                ionsTemp.Sort(); //This is here to necessary to display candidate_totalPossibleDecoyAndTargetHits correctly (I miss a bit of insight on how this counter works)
+                ionsToRemove.Sort(); //This is here to necessary to display candidate_totalPossibleDecoyAndTargetHits correctly (I miss a bit of insight on how this counter works)
                 if (this.KeepY1Ion)
                 {
                     // The y1 mass is the last residue's mass, plus twice the monoisotopic mass of
                     // the "H" entry, plus the "O" entry, plus the "p" entry.
-                    double yIonMass = ChemicalUtils.AminoAcids[(char)pepCopy.Sequence[pepCopy.Sequence.Length - 1]].Mass(this.UseMonoisotopicMass) + 2 * ChemicalUtils.Chemicals["H"].MonoMass + ChemicalUtils.Chemicals["O"].MonoMass + ChemicalUtils.Chemicals["p"].MonoMass;
+                    double yIonMass = ChemicalUtils.AminoAcids[(char)bestPeptide.Sequence[bestPeptide.Sequence.Length - 1]].Mass(this.UseMonoisotopicMass) + 2 * ChemicalUtils.Chemicals["H"].MonoMass + ChemicalUtils.Chemicals["O"].MonoMass + ChemicalUtils.Chemicals["p"].MonoMass;
                     // The Modifications entries at positions Length and Length + 1 are added to
                     // the y1 mass when they are non-null.
-                    if (pepCopy.Modifications[pepCopy.Sequence.Length] != null)
+                    if (bestPeptide.Modifications[bestPeptide.Sequence.Length] != null)
                     {
-                        yIonMass += pepCopy.Modifications[pepCopy.Sequence.Length].Mass(UseMonoisotopicMass);
+                        yIonMass += bestPeptide.Modifications[bestPeptide.Sequence.Length].Mass(UseMonoisotopicMass);
                     }
-                    if (pepCopy.Modifications[pepCopy.Sequence.Length + 1] != null)
+                    if (bestPeptide.Modifications[bestPeptide.Sequence.Length + 1] != null)
                     {
-                        yIonMass += pepCopy.Modifications[pepCopy.Sequence.Length + 1].Mass(UseMonoisotopicMass);
+                        yIonMass += bestPeptide.Modifications[bestPeptide.Sequence.Length + 1].Mass(UseMonoisotopicMass);
                     }
                     // The window comes from the MS2 tolerance around the computed y1 mass, and
                     // ions must fall strictly inside it.
                     double lowerBoundYIon = this.M_MS2Tolerance.CalculateLowerBound(yIonMass);
                     double upperBoundYIon = this.M_MS2Tolerance.CalculateUpperBound(yIonMass);
-                    List<double> yIonsInAreazeug = ionsTemp.Where((i) => (i > lowerBoundYIon && i < upperBoundYIon)).ToList();
+                    List<double> yIonsInWindow = ionsToRemove.Where((i) => (i > lowerBoundYIon && i < upperBoundYIon)).ToList();
                     // With no ion in the window, nothing is spared, and only a debug message
                     // records the miss.
-                    if (yIonsInAreazeug.Count == 0)
+                    if (yIonsInWindow.Count == 0)
                     {
                         DebugLogMessage("could not find y1 ion for spectrum " + preparedSpectrum.SpectrumId);
                     }
-                    else if (yIonsInAreazeug.Count == 1)
+                    else if (yIonsInWindow.Count == 1)
                     {
                         // A single ion in the window is removed from the removal list, so the
                         // spectrum peak at y1 survives the filter.
-                        ionsTemp.Remove(yIonsInAreazeug.First());
+                        ionsToRemove.Remove(yIonsInWindow.First());
                     }
                     else
                     {
                         // With several ions in the window, only the one closest to the y1 mass is
                         // spared, with 100 as the starting distance. For ions 0.004 and 0.001
                         // away, the second one is removed from the list.
-                        double rangeAroundMass = 100;
+                        double smallestDistance = 100;
                         double nearestMz = 0;
-                        foreach (double mzInIonsTempInRange in yIonsInAreazeug)
+                        foreach (double mzInWindow in yIonsInWindow)
                         {
-                            double rangeFromMassToCurrentValue = Math.Abs(yIonMass - mzInIonsTempInRange);
-                            if (rangeFromMassToCurrentValue < rangeAroundMass)
+                            double distance = Math.Abs(yIonMass - mzInWindow);
+                            if (distance < smallestDistance)
                             {
-                                rangeAroundMass = rangeFromMassToCurrentValue;
-                                nearestMz = mzInIonsTempInRange;
+                                smallestDistance = distance;
+                                nearestMz = mzInWindow;
                             }
                         }
                         // List.Remove deletes only the first equal value, so any other ions at the
                         // same m/z still cause removal.
-                        ionsTemp.Remove(nearestMz);
+                        ionsToRemove.Remove(nearestMz);
                     }
                 }
                 Dictionary<int, double> preparedFinalFilterDictionary = new Dictionary<int, double>(preparedSpectrum.Peaks.Count);
                 SortedSet<double> preparedFinalFilterMasses = new SortedSet<double>();
                 // Walks the masses from before precursor removal; a mass survives only when it is
                 // unexplained and still present in the processed Peaks.
-                foreach (double peakMass in pepCopyPeaks)
+                foreach (double peakMass in massesBeforeProcessing)
                 {
                     double lowerBound = this.M_MS2Tolerance.CalculateLowerBound(peakMass);
                     double upperBound = this.M_MS2Tolerance.CalculateUpperBound(peakMass);
                     // A peak is dropped when any ion lies strictly inside its MS2 window. With
                     // ions {300.10} and a window of ±0.02, a peak at 300.11 is dropped and a peak
                     // at 450.20 is kept.
-                    if (ionsTemp.Where((i) => i > lowerBound && i < upperBound).Count() <= 0)
+                    if (ionsToRemove.Where((i) => i > lowerBound && i < upperBound).Count() <= 0)
                     {
                         // The mass index has to exist in the processed Peaks, so peaks removed as
                         // precursor or isotope peaks stay removed.
-                        int hashProduct = ChemicalUtils.GetMassIndex(peakMass);
-                        if (preparedSpectrum.Peaks.ContainsKey(hashProduct))
+                        int massIndex = ChemicalUtils.GetMassIndex(peakMass);
+                        if (preparedSpectrum.Peaks.ContainsKey(massIndex))
                         {
                             // The intensity comes from the snapshot taken before processing.
-                            preparedFinalFilterDictionary.Add(hashProduct, preparedFilterClone[hashProduct]);
+                            preparedFinalFilterDictionary.Add(massIndex, peaksBeforeProcessing[massIndex]);
                             preparedFinalFilterMasses.Add(peakMass);
                         }
                     }
