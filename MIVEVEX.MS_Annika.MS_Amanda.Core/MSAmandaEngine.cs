@@ -871,9 +871,9 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         private System.Nullable<KeyValuePair<double, Peptide>> GetBestMatchForSpectrumCleaner(SpectrumMatchesCollection spMatch)
         {
             // This default is never returned, because a missing match returns null.
-            double retScore = 1.0;
-            List<Peptide> bestMatch = null;
-            Peptide bestMatchP;
+            double bestScore = 1.0;
+            List<Peptide> bestPeptides = null;
+            Peptide bestPeptide;
             if (spMatch.resultsFirstSearchTarget != null && spMatch.resultsFirstSearchTarget.Any())
             {
                 foreach (KeyValuePair<double, List<Peptide>> peptideResults in spMatch.resultsFirstSearchTarget)
@@ -892,59 +892,59 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
 
                     if (peptidesForScore.Count > 0)
                     {
-                        retScore = peptideResults.Key;
-                        bestMatch = peptidesForScore;
+                        bestScore = peptideResults.Key;
+                        bestPeptides = peptidesForScore;
                         // Stops at the first qualifying score, so lower-ranked scores are never
                         // looked at.
                         break;
                     }
                 }
             }
-            if (bestMatch == null)
+            if (bestPeptides == null)
             {
                 return null;
             }
-            if (!bestMatch.Any())
+            if (!bestPeptides.Any())
             {
                 return null;
             }
             // A single peptide is returned as it is.
-            if (1 == bestMatch.Count())
+            if (1 == bestPeptides.Count())
             {
-                return new KeyValuePair<double, Peptide>(retScore, bestMatch.First());
+                return new KeyValuePair<double, Peptide>(bestScore, bestPeptides.First());
             }
             // Ties are broken in this order: the longer sequence wins, then fewer missed
             // cleavages, then the one SequenceComparer orders first. For example, lengths 9 and 11
             // pick 11, and two 10-mers with 1 and 0 missed cleavages pick the one with 0.
-            bestMatchP = bestMatch[0];
-            for (int i = 1; i < bestMatch.Count(); i++)
+            bestPeptide = bestPeptides[0];
+            for (int i = 1; i < bestPeptides.Count(); i++)
             {
-                Peptide potentialBestMatch = bestMatch[i];
-                if (potentialBestMatch.Sequence.Length != bestMatchP.Sequence.Length)
+                Peptide potentialBestMatch = bestPeptides[i];
+                if (potentialBestMatch.Sequence.Length != bestPeptide.Sequence.Length)
                 {
-                    if (potentialBestMatch.Sequence.Length > bestMatchP.Sequence.Length)
+                    if (potentialBestMatch.Sequence.Length > bestPeptide.Sequence.Length)
                     {
-                        bestMatchP = potentialBestMatch;
+                        bestPeptide = potentialBestMatch;
                     }
                     continue;
                 }
-                if (potentialBestMatch.MissedCleavages != bestMatchP.MissedCleavages)
+                if (potentialBestMatch.MissedCleavages != bestPeptide.MissedCleavages)
                 {
-                    if (potentialBestMatch.MissedCleavages < bestMatchP.MissedCleavages)
+                    if (potentialBestMatch.MissedCleavages < bestPeptide.MissedCleavages)
                     {
-                        bestMatchP = potentialBestMatch;
+                        bestPeptide = potentialBestMatch;
                     }
                     continue;
                 }
                 // Reached only when length and missed cleavages are equal; a negative comparison
                 // makes the candidate the new best.
-                int comparison = SequenceComparer.Compare(potentialBestMatch.Sequence, bestMatchP.Sequence);
+                int comparison = SequenceComparer.Compare(potentialBestMatch.Sequence, bestPeptide.Sequence);
                 if (comparison != 0 && comparison < 0)
                 {
-                    bestMatchP = potentialBestMatch;
+                    bestPeptide = potentialBestMatch;
                 }
             }
-            return new KeyValuePair<double, Peptide>(retScore, bestMatchP);
+            return new KeyValuePair<double, Peptide>(bestScore, bestPeptide);
         }
 
         /// <summary>
