@@ -966,9 +966,8 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // Keyed by peak position, so peaks at exactly the same position share one charge list.
             var point2Cluster = new Dictionary<double, List<int>>();//for each peak the charges at to which it was assigned
 
-            // Despite the name, peaks collected here are later added to the result with all
-            // configured charges.
-            var removePointsStillInCluster = new List<AMassCentroid>();
+            // Peaks collected here are later added to the result with all configured charges.
+            var residualPeaks = new List<AMassCentroid>();
             // Ascending order means a cluster always starts at its lowest-m/z peak.
             foreach (AMassCentroid point in ms1Peaks.OrderBy(p => p.Position))
             {
@@ -993,23 +992,23 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             // lies at 500.0 + 1.5·d.
                             double mzValue = point.Position + ISOTOPE_MZ_DIFF / i * cnt;
 
-                            double isotopeLowerIndex = this.M_MS1Tolerance.CalculateLowerBound(mzValue);
-                            double isotopeUpperIndex = this.M_MS1Tolerance.CalculateUpperBound(mzValue);
+                            double isotopeLowerBound = this.M_MS1Tolerance.CalculateLowerBound(mzValue);
+                            double isotopeUpperBound = this.M_MS1Tolerance.CalculateUpperBound(mzValue);
 
                             // Searches the unsorted input list, and only the first peak in the
                             // window is taken.
-                            var filteredPeaks = ms1Peaks.Where(p => (p.Position >= isotopeLowerIndex
-                                                                     && p.Position <= isotopeUpperIndex));
+                            var filteredPeaks = ms1Peaks.Where(p => (p.Position >= isotopeLowerBound
+                                                                     && p.Position <= isotopeUpperBound));
                             if (filteredPeaks.Any())
                             {
-                                var floatingPeak = filteredPeaks.First();
-                                if (point2Cluster.ContainsKey(floatingPeak.Position))
+                                var isotopePeak = filteredPeaks.First();
+                                if (point2Cluster.ContainsKey(isotopePeak.Position))
                                 {
-                                    point2Cluster[floatingPeak.Position].Add(i);
+                                    point2Cluster[isotopePeak.Position].Add(i);
                                 }
                                 else
                                 {
-                                    point2Cluster.Add(floatingPeak.Position, new List<int>() { i });
+                                    point2Cluster.Add(isotopePeak.Position, new List<int>() { i });
                                 }
                                 //wenn Erweiterung auf Cluster zugelassen wird so ist cnt == 1, sonst ist cnt == 1 immer true
                                 if (cnt == 1)
@@ -1035,7 +1034,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                 }
 
                                 //muss aktuellen Cluster von i ergänzen mit allen Charges in dieser Region
-                                clusters[i][clusters[i].Count - 1].Add(floatingPeak);
+                                clusters[i][clusters[i].Count - 1].Add(isotopePeak);
                             }
                             else
                             {
@@ -1049,7 +1048,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 // A peak that neither started nor joined any cluster becomes a residual.
                 if (!point2Cluster.ContainsKey(point.Position))
                 {
-                    removePointsStillInCluster.Add(point);
+                    residualPeaks.Add(point);
                 }
             }//EOF foreach ms1 peaks
 
@@ -1068,7 +1067,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             // shared peak just loses this charge.
                             if (point2Cluster[m.Position].Count == 1)//if the peak is not part of another cluster, it has to be added to return
                             {
-                                removePointsStillInCluster.Add(m);
+                                residualPeaks.Add(m);
                             }
                             else
                             {
@@ -1104,7 +1103,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                 }
                                 else
                                 {
-                                    removePointsStillInCluster.Add(cluster[0]);
+                                    residualPeaks.Add(cluster[0]);
                                 }
                                 cluster.RemoveAt(0);
                             }
@@ -1161,7 +1160,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             {
                                 if (point2Cluster[deltaPeak.Position].Count == 1)
                                 {
-                                    removePointsStillInCluster.Add(deltaPeak);
+                                    residualPeaks.Add(deltaPeak);
                                 }
                             }
                         }
@@ -1189,7 +1188,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                         {
                             if (point2Cluster[smallPeak.Position].Count == 1)
                             {
-                                removePointsStillInCluster.Add(smallPeak);
+                                residualPeaks.Add(smallPeak);
                             }
                         }
                     }
@@ -1198,14 +1197,14 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
 
             // Residuals are handled from the most intense down, so the cap below keeps the
             // strongest ones.
-            var residualSpectrumPeaks = removePointsStillInCluster.OrderByDescending(c => c.Intensity).ToList();//Intensity sort order important later... Take care!
+            var residualSpectrumPeaks = residualPeaks.OrderByDescending(c => c.Intensity).ToList();//Intensity sort order important later... Take care!
             //add most intensive peaks directly, mostly peaks out of the cluster requirement but important as well.
             int maxPeaksToAdd = determineCharge ? residualSpectrumPeaks.Count() : (int)Math.Ceiling((IntensityRankPercentThreshold / 100.0) * residualSpectrumPeaks.Count());
 
             // The cap is every residual when charges are determined, otherwise ceil(percent/100 ×
             // count); 100% with 7 residuals gives 7, and 0% gives none.
             int alreadyAddedPeaks = 0;
-            foreach (var rsdp in residualSpectrumPeaks)
+            foreach (var residualPeak in residualSpectrumPeaks)
             {
                 if (alreadyAddedPeaks == maxPeaksToAdd)
                 {
@@ -1213,7 +1212,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 }
                 // Each residual is added once per charge in the configured range, and each pair is
                 // added only once.
-                this.AddSinglePeakWithAllCharges(rsdp, ret);
+                this.AddSinglePeakWithAllCharges(residualPeak, ret);
 #pragma warning disable
                 alreadyAddedPeaks++;
 #pragma warning restore
@@ -1244,9 +1243,9 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         {
             int startingChargeNumber = this.ssChargeStatesStartEnd[0];
             int endCharge = this.ssChargeStatesStartEnd[1];
-            for (int cnt = startingChargeNumber; cnt <= endCharge; cnt++)
+            for (int charge = startingChargeNumber; charge <= endCharge; charge++)
             {
-                AddSinglePeak(massCentroid, cnt, finalColl);
+                AddSinglePeak(massCentroid, charge, finalColl);
             }
 
         }
