@@ -239,25 +239,25 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 return resultsCollection;
             }
             // Duplicates are removed from this copy, so the caller's list is not changed.
-            List<Spectrum> multi = new List<Spectrum>(spectraToSearch);
-            int index = multi.Count;
+            List<Spectrum> uniqueSpectra = new List<Spectrum>(spectraToSearch);
+            int index = uniqueSpectra.Count;
             // Walking from the end keeps the last occurrence of each ID, and RemoveAt never shifts
             // an index still to be visited. For IDs [7, 9, 7], index 2 registers 7, index 1
             // registers 9 and index 0 is removed, leaving [9, 7].
             while (--index >= 0)
             {
-                if (!resultsCollection.ContainsKey(multi[index].SpectrumId))
+                if (!resultsCollection.ContainsKey(uniqueSpectra[index].SpectrumId))
                 {
                     SpectrumMatchesCollection spCollection = new SpectrumMatchesCollection();
-                    spCollection.spectrum = multi[index];
-                    resultsCollection.Add(multi[index].SpectrumId, spCollection);
+                    spCollection.spectrum = uniqueSpectra[index];
+                    resultsCollection.Add(uniqueSpectra[index].SpectrumId, spCollection);
                 }
                 else
                 {
                     // MSAmanda supposedly screens duplicates here
                     // because it generates duplicates for SN data
                     // for all and unknown reasons.
-                    multi.RemoveAt(index);
+                    uniqueSpectra.RemoveAt(index);
                 }
             }
             // The timing covers both search rounds and all post-processing, but not the garbage
@@ -265,12 +265,12 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             DateTime startTime = DateTime.Now;
             List<List<Result>> matchesForEachFastaFile = new List<List<Result>>();
             // Fills one List<Result> per FASTA entry, in fastaToSearch order.
-            PerformSingleSearchRound(matchesForEachFastaFile, false, multi);
+            PerformSingleSearchRound(matchesForEachFastaFile, false, uniqueSpectra);
             foreach (KeyValuePair<int, Result> kvResult in MergeResultsForAllFastaFiles(matchesForEachFastaFile))
             {
                 // Only the first precursor entry of each merged result is kept for the first
                 // round. FinalizeResults drops results with empty Scores, so First() always finds
-                // an entry, and every key came from a spectrum in multi, so the indexer finds it.
+                // an entry, and every key came from a spectrum in uniqueSpectra, so the indexer finds it.
                 resultsCollection[kvResult.Key].resultsFirstSearchTarget = kvResult.Value.Scores.First().Value;
             }
             if (PerformSecondSearch)
@@ -376,7 +376,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // MessageNotificationEvent is used by MSAmanda to pass results on to the viewer.
             myIdentifier.MessageNotificationEvent += new MSAmanda.NotificationEventHandler(this.OnNewMessage);
             // The initial value is always replaced by the out argument of Search2.
-            bool inspectFilesSuccssfullyCreated = true;
+            bool searchSucceeded = true;
             if (second)
             {
                 SendAndLogMessage("Identifying Second Peptides");
@@ -387,10 +387,10 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             }
             // Search2 returns the raw results and reports through its out flag whether the run
             // succeeded.
-            List<Result> results = myIdentifier.Search2(out inspectFilesSuccssfullyCreated);//results = searchMetohde
+            List<Result> results = myIdentifier.Search2(out searchSucceeded);//results = searchMetohde
             // When the flag is false, this database's results are discarded and an empty list is
             // returned, so it contributes nothing to the merge.
-            if (inspectFilesSuccssfullyCreated)
+            if (searchSucceeded)
             {
                 // The target FASTA path is passed so every kept peptide gets its protein
                 // references finalized against that file.
@@ -405,35 +405,35 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             for (int index = 0; index < searchResults.Count; index++)
             {
                 //per spectrum
-                foreach (KeyValuePair<double, PrecusorResults> ppScores in searchResults[index].Scores)
+                foreach (KeyValuePair<double, PrecusorResults> precursorScores in searchResults[index].Scores)
                 {
                     // The keys are copied first so that removing entries inside the loop does not
                     // disturb the enumeration.
-                    double[] scores = ppScores.Value.Keys.ToArray();
-                    int meld = scores.Length;
-                    while (--meld >= 0)
+                    double[] scores = precursorScores.Value.Keys.ToArray();
+                    int position = scores.Length;
+                    while (--position >= 0)
                     {
-                        double score = scores[meld];
+                        double score = scores[position];
                         // Keys at enumeration position MaxRank or later are removed, as is any key
                         // outside the open range (0, 1). With MaxRank 5 and seven keys, positions
                         // 5 and 6 go, and positions 0 to 4 stay only if their score lies strictly
                         // between 0 and 1.
-                        if (meld >= this.MaxRank)
+                        if (position >= this.MaxRank)
                         {
-                            ppScores.Value.Remove(score);
+                            precursorScores.Value.Remove(score);
                         }
                         else
                             if (score <= 0.0 || score >= 1.0)
                             {
                                 //komischerweise passiert das schon (bei der Suche)
-                                ppScores.Value.Remove(score);
+                                precursorScores.Value.Remove(score);
                             }
                     }
                     // A zero candidate count is replaced with the number of peptides left after
                     // trimming; two scores holding 3 and 2 peptides give 5.
-                    if (ppScores.Value.numberOfPeptideCandidates == 0)
+                    if (precursorScores.Value.numberOfPeptideCandidates == 0)
                     {
-                        ppScores.Value.numberOfPeptideCandidates = ppScores.Value.Sum(peps => peps.Value.Count);
+                        precursorScores.Value.numberOfPeptideCandidates = precursorScores.Value.Sum(peps => peps.Value.Count);
                     }
                 }
             }
@@ -505,38 +505,38 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // The first Result seen for an ID is stored as-is, and later databases are merged into
             // that same object, so it is changed in place.
             Dictionary<int, Result> result = new Dictionary<int, Result>();
-            foreach (List<Result> typeList in matchesForAllFastaFiles)
+            foreach (List<Result> fastaFileResults in matchesForAllFastaFiles)
             {
-                foreach (Result item in typeList)
+                foreach (Result item in fastaFileResults)
                 {
-                    Result value;
-                    if (result.TryGetValue(item.SpectrumId, out value))
+                    Result storedResult;
+                    if (result.TryGetValue(item.SpectrumId, out storedResult))
                     {
-                        foreach (KeyValuePair<double, PrecusorResults> elms in item.Scores)
+                        foreach (KeyValuePair<double, PrecusorResults> precursorEntry in item.Scores)
                         {
-                            PrecusorResults valueElms;
+                            PrecusorResults storedPrecursorResults;
                             // The same precursor key was found in both, so candidate counts and
                             // score lists are combined.
-                            if (value.Scores.TryGetValue(elms.Key, out valueElms))
+                            if (storedResult.Scores.TryGetValue(precursorEntry.Key, out storedPrecursorResults))
                             {
                                 // Candidate counts add across databases; 40 and 25 give 65.
-                                valueElms.numberOfPeptideCandidates += elms.Value.numberOfPeptideCandidates;
-                                foreach (KeyValuePair<double, List<Peptide>> scoreItem in elms.Value)
+                                storedPrecursorResults.numberOfPeptideCandidates += precursorEntry.Value.numberOfPeptideCandidates;
+                                foreach (KeyValuePair<double, List<Peptide>> scoreItem in precursorEntry.Value)
                                 {
-                                    List<Peptide> valueScoreItem;
+                                    List<Peptide> storedPeptides;
                                     // A score key that the stored entry lacks is inserted under
                                     // the MaxRank cap.
-                                    if (!valueElms.TryGetValue(scoreItem.Key, out valueScoreItem))
+                                    if (!storedPrecursorResults.TryGetValue(scoreItem.Key, out storedPeptides))
                                     {
                                         // When the entry already holds MaxRank keys and the last
                                         // enumerated key is smaller than the new one, the new
                                         // score is skipped.
-                                        if ((valueElms.Count >= this.MaxRank) && (valueElms.Last().Key < scoreItem.Key))
+                                        if ((storedPrecursorResults.Count >= this.MaxRank) && (storedPrecursorResults.Last().Key < scoreItem.Key))
                                             continue;
-                                        valueElms.Add(scoreItem.Key, scoreItem.Value);
-                                        while (valueElms.Count > this.MaxRank)
+                                        storedPrecursorResults.Add(scoreItem.Key, scoreItem.Value);
+                                        while (storedPrecursorResults.Count > this.MaxRank)
                                         {
-                                            valueElms.Remove(valueElms.Last().Key);
+                                            storedPrecursorResults.Remove(storedPrecursorResults.Last().Key);
                                         }
                                         continue;
                                     }
@@ -547,14 +547,14 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                                         // references, so a sequence found in two databases stays
                                         // one peptide listing proteins from both; a peptide
                                         // without an equivalent is appended.
-                                        Peptide equivalentInResult = Peptide.FindEquivalent(valueScoreItem, peptide);
+                                        Peptide equivalentInResult = Peptide.FindEquivalent(storedPeptides, peptide);
                                         if (equivalentInResult != null)
                                         {
                                             equivalentInResult.MergeProteinReferencesFrom(peptide);
                                         }
                                         else
                                         {
-                                            valueScoreItem.Add(peptide);
+                                            storedPeptides.Add(peptide);
                                         }
                                     }
                                 }
@@ -562,7 +562,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                             }
                             // A precursor key that was not yet present is taken over together with
                             // its whole score dictionary.
-                            value.Scores.Add(elms.Key, elms.Value);
+                            storedResult.Scores.Add(precursorEntry.Key, precursorEntry.Value);
                         }
                         continue;
                     }
