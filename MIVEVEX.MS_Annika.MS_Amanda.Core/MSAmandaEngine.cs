@@ -1343,7 +1343,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         //Process: DecoySearch
 
         /// <param name="fromTarget">Needs to be modified so that target Peptides stay only, and decoy peptides are transferred to the output. out is unfortunately a reserved name, hence toDecoy</param>
-        private void doDecomposeDecoyMatches(PrecusorResults fromTarget, Dictionary<string, string> TargetToDecoyMapper, out PrecusorResults toDecoy)
+        private void doDecomposeDecoyMatches(PrecusorResults fromTarget, Dictionary<string, string> targetToDecoyMapper, out PrecusorResults toDecoy)
         {
             // The decoy side starts empty but copies the target's candidate count.
             toDecoy = new PrecusorResults();
@@ -1364,10 +1364,10 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
                 {
                     Peptide p = scoreList[index];
                     // A non-null return is that peptide's decoy counterpart for this score.
-                    var newP = p.DecomposeDecoyMatches(TargetToDecoyMapper);
-                    if (newP != null)
+                    var decoyPeptide = p.DecomposeDecoyMatches(targetToDecoyMapper);
+                    if (decoyPeptide != null)
                     {
-                        newDecoyList.Add(newP);
+                        newDecoyList.Add(decoyPeptide);
                     }
                     // A target peptide left with no protein references is no longer a target match
                     // and is removed.
@@ -1427,25 +1427,25 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
 
             if (this.PerformSecondSearch)
             {
-                Dictionary<double, PrecusorResults> sdDecoy = new Dictionary<double, PrecusorResults>();
+                Dictionary<double, PrecusorResults> secondSearchDecoy = new Dictionary<double, PrecusorResults>();
                 // The keys are copied because entries whose targets all move to the decoy side are
                 // removed inside the loop.
                 foreach (double mz in sp.resultsSecondSearchTarget.Keys.ToArray())
                 {
                     PrecusorResults pRes = sp.resultsSecondSearchTarget[mz];
-                    PrecusorResults out_ssRes;
-                    this.doDecomposeDecoyMatches(pRes, mapTargetToDecoyFastas, out out_ssRes);
-                    if (out_ssRes.Any())
+                    PrecusorResults precursorDecoy;
+                    this.doDecomposeDecoyMatches(pRes, mapTargetToDecoyFastas, out precursorDecoy);
+                    if (precursorDecoy.Any())
                     {
                         // Decoy entries are kept only for precursors that produced decoy matches.
-                        sdDecoy.Add(mz, out_ssRes);
+                        secondSearchDecoy.Add(mz, precursorDecoy);
                     }
                     if (!pRes.Any())
                     {
                         sp.resultsSecondSearchTarget.Remove(mz);
                     }
                 }
-                sp.resultsSecondSearchDecoy = sdDecoy;
+                sp.resultsSecondSearchDecoy = secondSearchDecoy;
             }
             if (sp.resultsSecondSearchDecoy == null)
             {
@@ -1552,8 +1552,8 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         {
             if (this.MessageNotificationEvent != null)
             {
-                MSAmanda.NotificationEventHandler eve = this.MessageNotificationEvent;
-                eve(sender, e);
+                MSAmanda.NotificationEventHandler handler = this.MessageNotificationEvent;
+                handler(sender, e);
             }
         }
         private void SendAndLogMessage(string message)
