@@ -702,7 +702,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
             // All changes below are made to the object returned by CloneForSS, not to the stored
             // spectrum.
             Spectrum preparedSpectrum = resultsCollection[originalSpectrumID].spectrum.CloneForSS();
-            System.Nullable<KeyValuePair<double, Peptide>> bestMatch = this.GetBestMatchForSpectrumCleaner(resultsCollection[originalSpectrumID]);
+            KeyValuePair<double, Peptide>? bestMatch = this.GetBestMatchForSpectrumCleaner(resultsCollection[originalSpectrumID]);
             // A spectrum without a usable first-round match still enters the second round,
             // uncleaned.
             if (!bestMatch.HasValue)
@@ -868,7 +868,7 @@ namespace MIVEVEX.MS_Annika.MS_Amanda.Core
         /// Picks the first first-round score key, in enumeration order, that has an eligible
         /// peptide, and then breaks ties among that score's peptides.
         /// </summary>
-        private System.Nullable<KeyValuePair<double, Peptide>> GetBestMatchForSpectrumCleaner(SpectrumMatchesCollection spMatch)
+        private KeyValuePair<double, Peptide>? GetBestMatchForSpectrumCleaner(SpectrumMatchesCollection spMatch)
         {
             // This default is never returned, because a missing match returns null.
             double bestScore = 1.0;
