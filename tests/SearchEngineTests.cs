@@ -17,7 +17,6 @@ public class SearchEngineTests : IDisposable
         "QAEFTSGLYDHRNPVWAGEMLKSTFHEIYGDR",
     };
     private static readonly double Proton = ChemicalUtils.Chemicals["p"].MonoMass;
-    private static readonly double Water = 2 * ChemicalUtils.Chemicals["H"].MonoMass + ChemicalUtils.Chemicals["O"].MonoMass;
 
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "search-engine-tests-" + Guid.NewGuid().ToString("N"));
     private readonly string _targetPath, _decoyPath;

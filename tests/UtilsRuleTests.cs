@@ -29,7 +29,6 @@ public class UtilsRuleTests
     private const double MassAlpha = 1100.5432, MassBeta = 1500.7321;
     private const int SpectrumId = 7;
     private static readonly double Proton = ChemicalUtils.Chemicals["p"].MonoMass;
-    private static readonly double Water = 2 * ChemicalUtils.Chemicals["H"].MonoMass + ChemicalUtils.Chemicals["O"].MonoMass;
     // alkene + thiol + water make up the whole linker, so the precursor is alpha + beta + linker.
     private static readonly double PrecursorMass = MassAlpha + MassBeta + Complete;
 

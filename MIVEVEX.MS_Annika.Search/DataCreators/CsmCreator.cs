@@ -262,7 +262,6 @@ namespace MIVEVEX.MS_Annika.Search.DataCreators {
             _psmsToModifications.Clear();
             _psmConnections.Clear();
             _csmsToPsmConnections.Clear();
-            _csmsToPsmConnections.Clear();
 
         }
 
