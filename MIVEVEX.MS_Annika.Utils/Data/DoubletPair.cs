@@ -17,10 +17,10 @@ namespace MIVEVEX.MS_Annika.Utils.Data
         /// This is shorthand for building both PeakDoublets from four centroids, given in alpha
         /// light, alpha heavy, beta light, beta heavy order.
         /// </summary>
-        public DoubletPair(CrosslinkMassCentroid alLi, CrosslinkMassCentroid alHe, CrosslinkMassCentroid beLi, CrosslinkMassCentroid beHe)
+        public DoubletPair(CrosslinkMassCentroid alphaLight, CrosslinkMassCentroid alphaHeavy, CrosslinkMassCentroid betaLight, CrosslinkMassCentroid betaHeavy)
         {
-            Alpha = new PeakDoublet(alLi, alHe);
-            Beta = new PeakDoublet(beLi, beHe);
+            Alpha = new PeakDoublet(alphaLight, alphaHeavy);
+            Beta = new PeakDoublet(betaLight, betaHeavy);
         }
 
         public PeakDoublet Alpha { get; set; }
