@@ -12,13 +12,13 @@ namespace MIVEVEX.MS_Annika.Utils.DataProviders
     public class CrossLinkDataProvider : IDataProvider
     {
         public const string IonOptions = "IonOptions";
-        private readonly Dictionary<string, string[]> _mSelectionValues;
+        private readonly Dictionary<string, string[]> _selectionValues;
 
         public string[] DataDescriptors { get; } = { IonOptions };
 
         public CrossLinkDataProvider(string[] ionTypes)
         {
-            _mSelectionValues = new Dictionary<string, string[]>
+            _selectionValues = new Dictionary<string, string[]>
             {
                 { IonOptions, ionTypes }
             };
@@ -45,8 +45,8 @@ namespace MIVEVEX.MS_Annika.Utils.DataProviders
 
         public IEnumerable<object> GetData(string dataDescriptor)
         {
-            if (_mSelectionValues.ContainsKey(dataDescriptor))
-                return _mSelectionValues[dataDescriptor];
+            if (_selectionValues.ContainsKey(dataDescriptor))
+                return _selectionValues[dataDescriptor];
 
             throw new NotSupportedException();
         }
