@@ -62,7 +62,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                 CreateCombinedModificationsForMultiplePeptides(peptides));
         }
 
-        private static IEnumerable<string> CreateModificationsStringEnumberable(Peptide peptide, string sequence)
+        private static IEnumerable<string> CreateModificationsStringEnumerable(Peptide peptide, string sequence)
         {
             return peptide.Modifications.Select((x, i) =>
                 {
@@ -100,7 +100,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
         
         public static string CreateModificationStringForPosition(Peptide peptide, string sequence)
         {
-            return string.Join(";", CreateModificationsStringEnumberable(peptide, sequence));
+            return string.Join(";", CreateModificationsStringEnumerable(peptide, sequence));
         }
     }
 }
