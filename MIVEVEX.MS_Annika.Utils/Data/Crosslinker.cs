@@ -47,10 +47,10 @@ namespace MIVEVEX.MS_Annika.Utils.Data
                 // Crosslinker constructor arguments.
                 if (crosslinkerMasses.Length >= 3 &&
                     double.TryParse(crosslinkerMasses.First(), NumberStyles.Float, CultureInfo.InvariantCulture, out var completeMass) &&
-                    double.TryParse(crosslinkerMasses.ElementAt(1), NumberStyles.Float, CultureInfo.InvariantCulture, out var lightCompleteMass) &&
+                    double.TryParse(crosslinkerMasses.ElementAt(1), NumberStyles.Float, CultureInfo.InvariantCulture, out var lightPartMass) &&
                     double.TryParse(crosslinkerMasses.ElementAt(2), NumberStyles.Float, CultureInfo.InvariantCulture, out var massAddition))
                 {
-                    return new Tuple<string, double, double, double>(crosslinkerName, completeMass, lightCompleteMass, massAddition);
+                    return new Tuple<string, double, double, double>(crosslinkerName, completeMass, lightPartMass, massAddition);
                 }
             }
             throw new NotSupportedException("Crosslink Parameter is in wrong format.");
