@@ -50,9 +50,9 @@ namespace MIVEVEX.MS_Annika.Utils.Data
         /// </summary>
         private static double CalculatePrecursorMass(PeakDoublet doublet, Crosslinker linker)
         {
-            var use = doublet.Light;
+            var lightPeak = doublet.Light;
 
-            return use.OriginalPosition - linker.LightPartMass / use.OriginalCharge;
+            return lightPeak.OriginalPosition - linker.LightPartMass / lightPeak.OriginalCharge;
         }
     }
 
