@@ -47,9 +47,9 @@ namespace MIVEVEX.MS_Annika.Utils.Categories
         /// <summary>
         /// The keys must match the option strings exactly; MinOverMax has no key of its own.
         /// </summary>
-        public static System.Func<double, double, double> GetScoringFunctionForString(string s)
+        public static System.Func<double, double, double> GetScoringFunctionForString(string scoringFunctionName)
         {
-            switch (s)
+            switch (scoringFunctionName)
             {
                 case "sqrt(a*b)":
                     return GeomMean;
@@ -60,7 +60,7 @@ namespace MIVEVEX.MS_Annika.Utils.Categories
                 case "smaller of both":
                     return SmallerOfBoth;
                 default:
-                    throw new System.ArgumentException($"scoring function \"{s}\" could not be found!");
+                    throw new System.ArgumentException($"scoring function \"{scoringFunctionName}\" could not be found!");
             }
         }
     }
