@@ -59,7 +59,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             }
 
             // Only the first monoisotopic centroid is used; any further ones are ignored.
-            var precursor = new Precursor(pdPrecursor.Position, (int) pdPrecursor.Charge, pdPrecursor.Intensity, true);
+            var precursor = new Precursor(pdPrecursor.Position, pdPrecursor.Charge, pdPrecursor.Intensity, true);
 
             var pdSpectrumHeader = pdSpectrum.Header;
 
@@ -159,7 +159,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     {
                         precursors.Add(
                             new ViablePrecursorPeak(
-                                ChemicalUtils.CalculateUnchargedMass(peak.Position, (int) peak.Charge, true), offset));
+                                ChemicalUtils.CalculateUnchargedMass(peak.Position, peak.Charge, true), offset));
                     }
                     else
                     {
