@@ -94,10 +94,9 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
         {
             // Offsets run 0 to the maximum inclusive, so an offset of 2 gives three peaks at mass,
             // mass - 1 step and mass - 2 steps.
-            var maxIsoptopeOffset = _maxIsotopeOffsetInt;
             var proton = ChemicalUtils.Chemicals["i"];
             var offsetDifference = mono ? proton.MonoMass : proton.AvgMass;
-            return Enumerable.Range(0, maxIsoptopeOffset + 1)
+            return Enumerable.Range(0, _maxIsotopeOffsetInt + 1)
                 .Select(x => new ViablePrecursorPeak(precursor.UnChargedMass - x * offsetDifference, x))
                 .ToList();
         }
