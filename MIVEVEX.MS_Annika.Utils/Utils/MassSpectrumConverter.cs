@@ -94,8 +94,8 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
         {
             // Offsets run 0 to the maximum inclusive, so an offset of 2 gives three peaks at mass,
             // mass - 1 step and mass - 2 steps.
-            var proton = ChemicalUtils.Chemicals["i"];
-            var offsetDifference = mono ? proton.MonoMass : proton.AvgMass;
+            var isotope = ChemicalUtils.Chemicals["i"];
+            var offsetDifference = mono ? isotope.MonoMass : isotope.AvgMass;
             return Enumerable.Range(0, _maxIsotopeOffsetInt + 1)
                 .Select(x => new ViablePrecursorPeak(precursor.UnChargedMass - x * offsetDifference, x))
                 .ToList();
