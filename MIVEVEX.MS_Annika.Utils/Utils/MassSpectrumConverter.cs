@@ -128,7 +128,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             var cutoffIntensity = 0.20;
             // A peak is taken only if it reaches 20 % of the last accepted peak, starting from the
             // precursor, so weak noise further down is dropped.
-            var minIntense = precursor.Intensity * cutoffIntensity;
+            var minIntensity = precursor.Intensity * cutoffIntensity;
 
             var isotopeOffset =
                 ChemicalUtils.Chemicals["i"].MonoMass / precursor.Charge;
@@ -139,7 +139,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             var maxPosition = _isotopePickingTolerance.CalculateUpperBound(hypotheticalPos);
             foreach (var peak in orderedPeaks)
             {
-                if (peak.Intensity < (minIntense)) continue;
+                if (peak.Intensity < (minIntensity)) continue;
                 // Steps the expected position down until it reaches the peak; a peak between two
                 // windows then fails the range check below.
                 while (peak.Position < minPosition)
@@ -168,7 +168,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     }
 
                     // Each accepted peak sets a new intensity bar for the next, lighter ones.
-                    minIntense = peak.Intensity * cutoffIntensity;
+                    minIntensity = peak.Intensity * cutoffIntensity;
                 }
             }
 
