@@ -45,14 +45,14 @@ namespace MIVEVEX.MS_Annika.Utils.Data
         private List<FragmentMassPair> CalculatePeptideMass(double lowerBound, double upperBound, Tolerance tolerance)
         {
             //use either heavy or light peak masses
-            var mASquaredMass = Doublets.Alpha.Light.Position;
-            var mBSquaredMass = Doublets.Beta.Light.Position;
+            var alphaLightMass = Doublets.Alpha.Light.Position;
+            var betaLightMass = Doublets.Beta.Light.Position;
             var alphaCharge = Doublets.Alpha.Light.OriginalCharge;
             var betaCharge = Doublets.Beta.Light.OriginalCharge;
 
             //calculate whole peptide mass [sum of both peptides plus crosslink]
-            var mAMass = mASquaredMass - Crosslinker.LightPartMass;
-            var mBMass = mBSquaredMass - Crosslinker.LightPartMass;
+            var mAMass = alphaLightMass - Crosslinker.LightPartMass;
+            var mBMass = betaLightMass - Crosslinker.LightPartMass;
             var peptideMass = mAMass + mBMass + Crosslinker.CompleteMass;
 
             //add peptide mass if whole peptide plus crosslinker mass is in bounds
@@ -156,14 +156,14 @@ namespace MIVEVEX.MS_Annika.Utils.Data
         public FragmentMassPair ToFragmentMassPair()
         {
             //use either heavy or light peak masses
-            var mASquaredMass = Doublets.Alpha.Light.Position;
-            var mBSquaredMass = Doublets.Beta.Light.Position;
+            var alphaLightMass = Doublets.Alpha.Light.Position;
+            var betaLightMass = Doublets.Beta.Light.Position;
             var alphaCharge = Doublets.Alpha.Light.OriginalCharge;
             var betaCharge = Doublets.Beta.Light.OriginalCharge;
 
             //calculate whole peptide mass [sum of both peptides plus crosslink]
-            var mAMass = mASquaredMass - Crosslinker.LightPartMass;
-            var mBMass = mBSquaredMass - Crosslinker.LightPartMass;
+            var mAMass = alphaLightMass - Crosslinker.LightPartMass;
+            var mBMass = betaLightMass - Crosslinker.LightPartMass;
             // Unlike CalculateFragmentMasses, this total includes the precursor offset correction
             // and applies no bounds check.
             var peptideMass = mAMass + mBMass + Crosslinker.CompleteMass +
