@@ -83,7 +83,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             // Charges above this value are reset to 1 in SetChargesLargerThanMaxChargeToOne, which
             // keeps every later _isotopeDifferences[charge] lookup inside the array.
             _maxCharge = numConsideredIsotopes;
-            var isotopeMass = MIVEVEX.MS_Annika.MS_Amanda.Utils.ChemicalUtils.Chemicals["i"].MonoMass;
+            var isotopeMass = ChemicalUtils.Chemicals["i"].MonoMass;
             // Index 0 holds the full isotope spacing and index n holds the spacing divided by n,
             // so _isotopeDifferences[charge] gives the m/z step between isotope peaks at that
             // charge. With numConsideredIsotopes = 30 the array has 31 entries, so any charge from
