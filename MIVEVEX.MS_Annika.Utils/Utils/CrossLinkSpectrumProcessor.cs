@@ -487,9 +487,9 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
         /// Persists a list of <see cref="ReportDoubletItem"/>s generated from <see cref="CrosslinkDoublets"/>
         /// </summary>
         /// <param name="consistentDoublets"></param>
-        /// <param name="s"></param>
+        /// <param name="spectrum"></param>
         /// <param name="identificationMode"></param>
-        private void PersistConsistentDoublets(List<CrosslinkDoublets> consistentDoublets, Spectrum s, string identificationMode)
+        private void PersistConsistentDoublets(List<CrosslinkDoublets> consistentDoublets, Spectrum spectrum, string identificationMode)
         {
             if (!_persistDoublets)
             {
@@ -504,19 +504,19 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
 
             foreach (var doublet in consistentDoublets)
             {
-                var reportItem = new ReportDoubletItem(doublet, s, identificationMode);
+                var reportItem = new ReportDoubletItem(doublet, spectrum, identificationMode);
                 _toReportDoubletItems.Add(reportItem);
             }
             
             // The same spectrum can be persisted by several modes, for example Evidence and
             // Indication in the combined run, so its counts are added together.
-            if (_spectrumIdToDoubletCount.ContainsKey(s.SpectrumId))
+            if (_spectrumIdToDoubletCount.ContainsKey(spectrum.SpectrumId))
             {
-                _spectrumIdToDoubletCount[s.SpectrumId] += consistentDoublets.Count;
+                _spectrumIdToDoubletCount[spectrum.SpectrumId] += consistentDoublets.Count;
             }
             else
             {
-                _spectrumIdToDoubletCount.AddIfNotContainsKey(s.SpectrumId, consistentDoublets.Count);
+                _spectrumIdToDoubletCount.AddIfNotContainsKey(spectrum.SpectrumId, consistentDoublets.Count);
             }
         }
 
