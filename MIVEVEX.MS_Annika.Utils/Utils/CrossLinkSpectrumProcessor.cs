@@ -167,9 +167,8 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             // sum of light part of doublet one + sum of light part of doublet 2 or
             // sum of light part of doublet one + sum of heavy part of doublet 2
             //
-            var doubletPairs = spectrum.ViablePrecursorPeaks
-                                       .SelectMany(precursorPeak => CreateDoubletPairsForDoublets(doublets, spectrum, precursorPeak));
-            consistentDoublets.AddAll(doubletPairs);
+            consistentDoublets.AddAll(spectrum.ViablePrecursorPeaks
+                                      .SelectMany(precursorPeak => CreateDoubletPairsForDoublets(doublets, spectrum, precursorPeak)));
 
             // This must run before grouping, so that alpha/beta swapped copies of the same pair
             // are in the same orientation when the comparer sees them.
@@ -504,8 +503,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
 
             foreach (var doublet in consistentDoublets)
             {
-                var reportItem = new ReportDoubletItem(doublet, spectrum, identificationMode);
-                _toReportDoubletItems.Add(reportItem);
+                _toReportDoubletItems.Add(new ReportDoubletItem(doublet, spectrum, identificationMode));
             }
             
             // The same spectrum can be persisted by several modes, for example Evidence and
