@@ -520,11 +520,11 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
 
         private IEnumerable<CrosslinkDoublets> CheckPrecursorConsistencyForSpectraWithDiagnosticImmoniumIons(
             List<CrosslinkMassCentroid> chargedPeaks,
-            double low,
-            double upp,
+            double lowerBound,
+            double upperBound,
             Spectrum spectrum, int offset)
         {
-            bool BetLoHi(double ec) => ec.Between(low, upp);
+            bool IsWithinBounds(double mass) => mass.Between(lowerBound, upperBound);
 
             // Both peptides carry a light part, so the light-part mass is counted twice. heavyDiff
             // likewise covers the heavy-minus-light difference for two peptides.
@@ -548,7 +548,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     var bothLightPartsPlusComplexMass3 = bothLightPartsPlusComplexMass - heavyDiff;
 
                     // Case one: (light + light) + complex mass = precursor 
-                    if (BetLoHi(bothLightPartsPlusComplexMass2))
+                    if (IsWithinBounds(bothLightPartsPlusComplexMass2))
                     {
                         var firstLightOriginal = chargedPeaks[i];
                         var secondLightOriginal = chargedPeaks[j];
@@ -565,7 +565,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     }
 
                     // Case two: (heavy + heavy) + complex mass = precursor 
-                    if (BetLoHi(bothLightPartsPlusComplexMass3))
+                    if (IsWithinBounds(bothLightPartsPlusComplexMass3))
                     {
                         var firstHeavyOriginal = chargedPeaks[i];
                         var secondHeavyOriginal = chargedPeaks[j];
@@ -582,7 +582,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     }
 
                     // Case three: light + heavy = precursor 
-                    if (BetLoHi(sum))
+                    if (IsWithinBounds(sum))
                     {
                         var firstLightOriginal = chargedPeaks[i];
                         var secondHeavyOriginal = chargedPeaks[j];
