@@ -544,11 +544,11 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     var second = chargedPeaks[j].Position;
                     var sum = first + second;
                     var bothLightPartsPlusComplexMass = first + second + complexMass;
-                    var bothLightPartsPlusComplexMass2 = bothLightPartsPlusComplexMass - doubletLight;
-                    var bothLightPartsPlusComplexMass3 = bothLightPartsPlusComplexMass - heavyDiff;
+                    var precursorMassIfBothLight = bothLightPartsPlusComplexMass - doubletLight;
+                    var precursorMassIfBothHeavy = bothLightPartsPlusComplexMass - heavyDiff;
 
                     // Case one: (light + light) + complex mass = precursor 
-                    if (IsWithinBounds(bothLightPartsPlusComplexMass2))
+                    if (IsWithinBounds(precursorMassIfBothLight))
                     {
                         var firstLightOriginal = chargedPeaks[i];
                         var secondLightOriginal = chargedPeaks[j];
@@ -565,7 +565,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     }
 
                     // Case two: (heavy + heavy) + complex mass = precursor 
-                    if (IsWithinBounds(bothLightPartsPlusComplexMass3))
+                    if (IsWithinBounds(precursorMassIfBothHeavy))
                     {
                         var firstHeavyOriginal = chargedPeaks[i];
                         var secondHeavyOriginal = chargedPeaks[j];
