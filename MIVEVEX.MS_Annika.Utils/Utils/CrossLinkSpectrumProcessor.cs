@@ -806,7 +806,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                 CreateMassDeltaBounds(Settings.Ms2Tolerance);
             }
 
-            var indces = new List<Tuple<int, int>>();
+            var indices = new List<Tuple<int, int>>();
             for (var i = 0; i < distances.GetLength(0); i++)
             {
                 for (var j = i; j < distances.GetLength(1); j++)
@@ -819,13 +819,13 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                         // overlapping bounds adds the same index pair twice.
                         if (matrixEntry.Distance.Between(distanceBound))
                         {
-                            indces.Add(Tuple.Create(i, j));
+                            indices.Add(Tuple.Create(i, j));
                         }
                     }
                 }
             }
 
-            return indces;
+            return indices;
         }
 
         private void CreateMassDeltaBounds(Tolerance tolerance)
