@@ -755,15 +755,13 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     }
 
                     var next = peaks[j];
-                    // The names upperBound and lowerBound are swapped relative to their values, so
-                    // the test below really checks lower < position < upper.
-                    var upperBound = tolerance.CalculateLowerBound(peak.OriginalPosition + divisor * isotope);
-                    var lowerBound = tolerance.CalculateUpperBound(peak.OriginalPosition + divisor * isotope);
+                    var lowerBound = tolerance.CalculateLowerBound(peak.OriginalPosition + divisor * isotope);
+                    var upperBound = tolerance.CalculateUpperBound(peak.OriginalPosition + divisor * isotope);
 
                     // The search walks forward while each next peak sits exactly one more isotope
                     // step away, marking each of those peaks for removal.
-                    if (next.OriginalPosition > upperBound &&
-                        next.OriginalPosition < lowerBound)
+                    if (next.OriginalPosition > lowerBound &&
+                        next.OriginalPosition < upperBound)
                     {
                         toBeRemoved.Add(j);
                         isotope++;
