@@ -742,7 +742,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                 // at a valid index.
                 var charge = peak.OriginalCharge <= 0 ? 1 : peak.OriginalCharge;
 
-                var divisor = _isotopeDifferences[charge];
+                var isotopeDifference = _isotopeDifferences[charge];
                 var unset = true;
                 var isotope = 1;
 
@@ -755,8 +755,8 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     }
 
                     var next = peaks[j];
-                    var lowerBound = tolerance.CalculateLowerBound(peak.OriginalPosition + divisor * isotope);
-                    var upperBound = tolerance.CalculateUpperBound(peak.OriginalPosition + divisor * isotope);
+                    var lowerBound = tolerance.CalculateLowerBound(peak.OriginalPosition + isotopeDifference * isotope);
+                    var upperBound = tolerance.CalculateUpperBound(peak.OriginalPosition + isotopeDifference * isotope);
 
                     // The search walks forward while each next peak sits exactly one more isotope
                     // step away, marking each of those peaks for removal.
