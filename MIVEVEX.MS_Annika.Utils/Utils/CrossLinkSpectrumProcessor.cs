@@ -895,7 +895,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
             // doublet and it is skipped.
             var highestCharged = chargedPeaks.Last().Position;
 
-            var crosslinkerMass = Settings.Crosslinker.MassAddition;
+            var massAddition = Settings.Crosslinker.MassAddition;
 
             foreach (var doublet in doublets)
             {
@@ -915,7 +915,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                         var unchargedPrecursorMassDifference = Math.Abs(spectrum.Precursor.UnChargedMass - lightHeavy);
                         // The simulated partner is placed one mass addition above the observed
                         // peak, even though the variable is named as the light one.
-                        var lightSimulated = new CrosslinkMassCentroid(chargedPeak.Position + crosslinkerMass);
+                        var lightSimulated = new CrosslinkMassCentroid(chargedPeak.Position + massAddition);
                         var addedDoublet = new PeakDoublet(chargedPeak, lightSimulated);
 
                         var completeDoublet = new CrosslinkDoublets(new DoubletPair(doublet, addedDoublet),
@@ -927,7 +927,7 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                              (heavyLight + Water).Between(lowerBound, upperBound))
                     {
                         var unchargedPrecursorMassDifference = Math.Abs(spectrum.Precursor.UnChargedMass - heavyLight);
-                        var lightSimulated = new CrosslinkMassCentroid(chargedPeak.Position - crosslinkerMass);
+                        var lightSimulated = new CrosslinkMassCentroid(chargedPeak.Position - massAddition);
                         var addedDoublet = new PeakDoublet(lightSimulated, chargedPeak);
 
                         var completeDoublet = new CrosslinkDoublets(new DoubletPair(doublet, addedDoublet),
