@@ -914,9 +914,9 @@ namespace MIVEVEX.MS_Annika.Utils.Utils
                     {
                         var unchargedPrecursorMassDifference = Math.Abs(spectrum.Precursor.UnChargedMass - lightHeavy);
                         // The simulated partner is placed one mass addition above the observed
-                        // peak, even though the variable is named as the light one.
-                        var lightSimulated = new CrosslinkMassCentroid(chargedPeak.Position + massAddition);
-                        var addedDoublet = new PeakDoublet(chargedPeak, lightSimulated);
+                        // peak.
+                        var heavySimulated = new CrosslinkMassCentroid(chargedPeak.Position + massAddition);
+                        var addedDoublet = new PeakDoublet(chargedPeak, heavySimulated);
 
                         var completeDoublet = new CrosslinkDoublets(new DoubletPair(doublet, addedDoublet),
                             spectrum.Precursor.UnChargedMass, spectrum.SpectrumId, unchargedPrecursorMassDifference,
